@@ -1,0 +1,11 @@
+using System.Security.Cryptography;
+
+namespace evvoVel.Services;
+
+/// <summary>
+/// Avatar state; IsCustomAvatar marks a source other than the default.
+/// </summary>
+public sealed record AccountAvatarState(
+    string DefaultAvatarKey,
+    string AvatarSource,
+    bool IsCustomAvatar);
