@@ -449,7 +449,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
                 // Files are imported one at a time. A failure is counted and the loop carries on,
                 // so one bad file does not stop the rest.
                 CalneRelImportResult result = await _calnerelApi.ImportVideoAsync(animationFile, displayName);
-                if (result.Status == ImportStatus.Success)
+                if (result.Status == CalneRelImportStatus.Success)
                 {
                     successfulImports++;
                     // Any successful call shows that calneRel is reachable, so the connection state is
@@ -563,7 +563,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
                         ? aliasName
                         : Path.GetFileNameWithoutExtension(backgroundFile);
                 CalneRelImportResult result = await _calnerelApi.ImportImageAsync(backgroundFile, displayName);
-                if (result.Status == ImportStatus.Success)
+                if (result.Status == CalneRelImportStatus.Success)
                 {
                     successfulImports++;
                     CalneRelStatus.State = CalneRelConnectionState.Connected;

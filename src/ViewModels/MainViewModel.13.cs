@@ -13,17 +13,10 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
 using DokanNet;
-using ObleVik.FileSystem.Services;
 using evvoVel.Core;
 using evvoVel.Models;
 using evvoVel.Services;
 using evvoVel.Views;
-using RsFile = ObleVik.FileSystem.Models.RsFile;
-using RsFileCategory = ObleVik.FileSystem.Models.RsFileCategory;
-using RsFilter = ObleVik.FileSystem.Models.RsFilter;
-using RsOpt = ObleVik.FileSystem.Models.RsOpt;
-using RsIORequestResult = ObleVik.FileSystem.Models.RsIORequestResult;
-using RsOptions = ObleVik.FileSystem.Models.RsOptions;
 
 namespace evvoVel.ViewModels;
 

@@ -16,7 +16,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Xml.Linq;
-using evvoVel.Commands;
 using evvoVel.Core;
 using evvoVel.Models;
 using evvoVel.Services;

@@ -310,7 +310,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
 
             // 登录成功后，如果本地还是未由服务端签发的免费试用，
             // 将试用绑定到当前账号。
-            if (_licenseState.Plan == LicensePlan.Free && !_licenseState.IsServerIssued)
+            if (_licenseState.Plan == LicensePlan.Trial && !_licenseState.IsServerIssued)
             {
                 _licenseState = _licenseService.BindTrialToAccount(session.Account.AccountId, session.Account.CreatedAtUtc);
                 shouldRefreshLicensePages = true;

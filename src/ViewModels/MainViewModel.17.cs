@@ -15,7 +15,6 @@ using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.IO.Compression;
 using System.Threading;
-using evvoVel.Utils;
 using evvoVel.Views;
 
 namespace evvoVel.ViewModels;

@@ -24,6 +24,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         ILicenseService? licenseService = null,
         IAccountService? accountService = null)
     {
+        _workspaceManager = new VirtualSetTemporaryWorkspaceManager(_packageService);
         // The scanner is built from _packageService, so that field must already be set by its own
         // initializer before this line runs.
         _scanner = scanner ?? new VirtualSetScannerService(_packageService);

@@ -1,8 +1,6 @@
 using System.Windows;
-using evvoVel.Commands;
 using evvoVel.Core;
 using evvoVel.Models;
-using evvoVel.RSCore;
 using evvoVel.Services;
 
 namespace evvoVel.ViewModels
@@ -610,14 +608,6 @@ namespace evvoVel.ViewModels
         {
             _settings.LastKnownActivationCode = code;
             SaveSettingsSilently();
-        }
-
-        private bool IsMyScenesPath(string path)
-        {
-            return string.Equals(
-                path,
-                _myScenesScanPath,
-                StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>

@@ -12,7 +12,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using evvoVel.Core;
 using evvoVel.Models;
-using evvoVel.Security;
 using evvoVel.Services;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;

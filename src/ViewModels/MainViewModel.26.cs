@@ -3,9 +3,7 @@ using System.Diagnostics;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Windows.Input;
-using evvoVel.Commands;
 using evvoVel.Core;
-using evvoVel.Localization;
 using evvoVel.Models;
 using evvoVel.Services;
 using evvoVel.Views;
@@ -98,14 +96,14 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             var result = target == CalneRelImportTarget.Program
                 ? await _calnerelApi.ImportVirtualSetToProgramAsync(readyItem, forceNew)
                 : await _calnerelApi.ImportVirtualSetToPreviewAsync(readyItem, forceNew);
-            if (result.Status == CalneRelImportStatus.Succeeded)
+            if (result.Status == CalneRelImportStatus.Success)
             {
                 SceneImportAnalytics.Record(LicenseServerUrl, _accountSession?.Token ?? string.Empty, item.CloudSceneId);
             }
 
             // The rename runs only when the returned title differs from the scene name, ignoring
             // case, and an input key is present.
-            if (result.Status == CalneRelImportStatus.Succeeded &&
+            if (result.Status == CalneRelImportStatus.Success &&
                 !string.IsNullOrWhiteSpace(result.InputKey) &&
                 !string.Equals(result.InputTitle, item.Name, StringComparison.OrdinalIgnoreCase))
             {

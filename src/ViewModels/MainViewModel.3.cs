@@ -2,10 +2,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
 using Microsoft.Win32;
-using evvoVel.Commands;
 using evvoVel.Core;
 using evvoVel.Models;
-using evvoVel.Scanning;
 using evvoVel.Services;
 using evvoVel.Views;
 
@@ -16,13 +14,13 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     /// <summary>
     /// The title does not depend on IsEnglish and stays the same in both languages.
     /// </summary>
-    public string Title => "calneRel 虚拟场景管理器独立版";
+    public string Title { get; private set; } = "calneRel 虚拟场景管理器独立版";
 
     /// <summary>
     /// The customer R5 build reports the assembly version and falls back to AppInfo.Version only
     /// when that version is null. Every other build always shows AppInfo.Version.
     /// </summary>
-    public string VersionText =>
+    public string VersionText { get; private set; } =
         RuntimeEnvironment.IsCustomerR5Build
             ? (typeof(MainViewModel).Assembly.GetName().Version?.ToString() ?? AppInfo.Version)
             : AppInfo.Version;

@@ -8,7 +8,6 @@ using System.Threading.Channels;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
-using evvoVel.Commands;
 using evvoVel.Core;
 using evvoVel.Models;
 using evvoVel.Services;

@@ -8,7 +8,6 @@ using evvoVel.Core;
 using evvoVel.Models;
 using evvoVel.Services;
 using RelayCommand = evvoVel.Core.RelayCommand;
-using MessageBox = evvoVel.Windows.ThemedMessageBox;
 
 namespace evvoVel.ViewModels;
 

@@ -22,7 +22,7 @@ namespace evvoVel.ViewModels
         {
             // Only real category entries accept scenes; the "all" and "materials"
             // pseudo-categories have no target folder.
-            if (category.Kind != SidebarKind.Category ||
+            if (category.Kind != SidebarListItemKind.Category ||
                 string.Equals(category.Id, "all", StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(category.Id, "materials", StringComparison.OrdinalIgnoreCase))
             {
@@ -66,7 +66,7 @@ namespace evvoVel.ViewModels
             var selectedCategory = NormalizeSidebarCategoryDisplayName(SelectedScene?.Category);
             var nextItems = SidebarCategories
                 .Where(item =>
-                    item.Kind == SidebarKind.Category &&
+                    item.Kind == SidebarListItemKind.Category &&
                     item.Id != "all" &&
                     item.Id != "materials" &&
                     !string.IsNullOrWhiteSpace(item.Title))
@@ -161,7 +161,7 @@ namespace evvoVel.ViewModels
 
             var conflict = SidebarCategories.Any(category =>
                 !ReferenceEquals(category, item) &&
-                category.Kind == SidebarKind.Category &&
+                category.Kind == SidebarListItemKind.Category &&
                 string.Equals(category.Title, requestedTitle, StringComparison.OrdinalIgnoreCase));
             var error = conflict
                 ? $"分类“{requestedTitle}”已经存在，不能重命名。"
@@ -519,7 +519,7 @@ namespace evvoVel.ViewModels
             }
 
             var targetCategory = SidebarCategories.FirstOrDefault(item =>
-                item.Kind == SidebarKind.Category &&
+                item.Kind == SidebarListItemKind.Category &&
                 !string.Equals(item.Id, "all", StringComparison.OrdinalIgnoreCase) &&
                 string.Equals(item.Title, scene.Category, StringComparison.OrdinalIgnoreCase));
 

@@ -7,7 +7,6 @@ using Microsoft.Win32;
 using evvoVel.Core;
 using evvoVel.Models;
 using evvoVel.Services;
-using evvoVel.Services.Material;
 
 namespace evvoVel.ViewModels;
 
@@ -119,8 +118,8 @@ public partial class MainViewModel
     public ICommand RemoveGlobalTagCommand { get; }
 
     /// <summary>
-    /// Moves CalneRelStatus through Connecting to one final state: Connected, NotRunning or
-    /// ConnectedNotLicensed. When keepConnectingOnFailure is true, a failed check leaves the state
+    /// Moves CalneRelStatus through Connecting to one final state: Connected, Disconnected or
+    /// ApiUnavailable. When keepConnectingOnFailure is true, a failed check leaves the state
     /// at Connecting, so a caller that keeps retrying never shows a failure in between.
     /// </summary>
     public async Task RefreshCalneRelStatusAsync(CancellationToken cancellationToken = default, bool keepConnectingOnFailure = false)
@@ -174,7 +173,7 @@ public partial class MainViewModel
             _lastCalneRelMetadataRefreshUtc = DateTime.MinValue;
             CalneRelStatus.State = keepConnectingOnFailure
                 ? CalneRelConnectionState.Connecting
-                : CalneRelConnectionState.NotRunning;
+                : CalneRelConnectionState.Disconnected;
             return;
         }
 
@@ -195,10 +194,10 @@ public partial class MainViewModel
         CalneRelStatus.VideoFormat = await _calnerelApi.GetConfiguredVideoFormatAsync(cancellationToken)
             ?? CalneRelStatus.VideoFormat;
         _lastCalneRelMetadataRefreshUtc = DateTime.UtcNow;
-        // A running process whose API does not answer is reported as ConnectedNotLicensed, unless
+        // A running process whose API does not answer is reported as ApiUnavailable, unless
         // the caller asked to stay in Connecting.
         CalneRelStatus.State = keepConnectingOnFailure
             ? CalneRelConnectionState.Connecting
-            : CalneRelConnectionState.ConnectedNotLicensed;
+            : CalneRelConnectionState.ApiUnavailable;
     }
 }

@@ -8,12 +8,8 @@ using System.Windows.Input;
 using System.ComponentModel;
 using System.Windows.Threading;
 using evvoVel.Services;
-using evvoVel.Commands;
 using evvoVel.Core;
-using evvoVel.Dialogs;
-using evvoVel.Interop;
 using evvoVel.Models;
-using evvoVel.Scene3D;
 
 namespace evvoVel.ViewModels
 {

@@ -13,7 +13,6 @@ using evvoVel.Controls;
 using evvoVel.Core;
 using evvoVel.Models;
 using evvoVel.Services;
-using evvoVel.Utilities;
 using evvoVel.Views;
 
 namespace evvoVel.ViewModels;
@@ -256,19 +255,19 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     private const int TrialDailyImportLimit = 5;
 
     private readonly IVirtualSetScannerService _scanner;
-    private readonly IRsvsPackageService _packageService;
+    private readonly IRsvsPackageService _packageService = new RsvsPackageService();
     private readonly VirtualSetTemporaryWorkspaceManager _workspaceManager;
     private readonly IAppSettingsService _settingsService;
     private readonly IRecentUsageService _recentUsageService;
     private readonly ILicenseService _licenseService;
-    private readonly LicenseApiClient _licenseApiClient;
-    private readonly ClientAnnouncementService _clientAnnouncementService;
+    private readonly LicenseApiClient _licenseApiClient = new();
+    private readonly ClientAnnouncementService _clientAnnouncementService = new();
     private readonly IAccountService _accountService;
     private readonly TrialImportUsageService _trialImportUsageService;
     private readonly CalneRelInstallationLocator _calnerelInstallationLocator;
     private readonly PremiumDownloadHistoryService _premiumDownloads = new();
     private readonly SemaphoreSlim _premiumSelectionGate = new(1, 1);
-    private readonly ApplicationLogFileService _logFileService;
+    private readonly ApplicationLogFileService _logFileService = new();
     private readonly List<VirtualSet> _allVirtualSets = [];
     private readonly List<VirtualSet> _filteredVirtualSets = [];
     /// <summary>
@@ -477,7 +476,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     private DispatcherTimer _relativeTimeTimer;
     private DispatcherTimer _calnerelStatusTimer;
     private DispatcherTimer _clientHeartbeatTimer;
-    private readonly ClientHeartbeatSchedule _clientHeartbeatSchedule;
+    private readonly ClientHeartbeatSchedule _clientHeartbeatSchedule = new();
     private int _forcedAccountExitStarted;
     private DispatcherTimer _announcementRefreshTimer;
     private Task? _announcementRefreshTask;
