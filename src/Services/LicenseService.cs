@@ -807,7 +807,7 @@ public sealed class LicenseService : ILicenseService
     }
 
     /// <summary>
-    /// This runs on every Load. A server-issued state is re-verified against its signature, the
+    /// This runs on every Load. A server-issued or offline-authorized state is re-verified against its signature, the
     /// current machine and the guard's revoked-ID list. Any failure turns it into an inactive
     /// REVOKED state instead of being trusted.
     /// </summary>
@@ -825,7 +825,7 @@ public sealed class LicenseService : ILicenseService
         var guard = _guard.LoadOrCreate(now, TrialDays);
         var currentMachineHash = MachineFingerprintService.GetMachineHash();
 
-        if (state.IsServerIssued)
+        if (state.IsServerIssued || state.IsOfflineAuthorization)
         {
             state.ClockRollbackDetected = guard.RollbackDetected;
 
@@ -877,15 +877,15 @@ public sealed class LicenseService : ILicenseService
 
     /// <summary>
     /// This rewrites every local trial into the canonical trial shape before it is written to disk.
-    /// Server-issued states pass through unchanged.
+    /// Server-issued and offline-authorized states pass through unchanged.
     /// </summary>
     private static void NormalizeBeforeSave(
         LicenseState state,
         LicenseGuardRecord guard,
         DateTime now)
     {
-        // 服务端授权只经由验证后的授权路径写入，这里不做改动。
-        if (state.IsServerIssued)
+        // 服务端授权与离线授权只经由验证后的授权路径写入，这里不做改动。
+        if (state.IsServerIssued || state.IsOfflineAuthorization)
         {
             return;
         }
