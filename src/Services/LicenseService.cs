@@ -139,8 +139,8 @@ public sealed class LicenseService : ILicenseService
             var oldTrialDeadline = state.ActivatedAtUtc.AddDays(LegacyTrialDays);
             // This rewrites only locally created trials whose expiry is MaxValue or within one
             // minute of the seven-day legacy deadline. The expiry is recomputed with the current
-            // TrialDays. Server licences are returned unchanged.
-            if (state.IsTrial && !state.IsServerIssued &&
+            // TrialDays. Server and offline licences are returned unchanged.
+            if (state.IsTrial && !state.IsServerIssued && !state.IsOfflineAuthorization &&
                 (state.ExpiresAtUtc == DateTime.MaxValue || Math.Abs((state.ExpiresAtUtc - oldTrialDeadline).TotalMinutes) < 1D))
             {
                 state.ExpiresAtUtc = state.ActivatedAtUtc.AddDays(TrialDays);
