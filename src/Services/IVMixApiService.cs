@@ -26,11 +26,11 @@ namespace evvoVel.Services
 
         void RegisterProtectedVirtualSet(string configPath);
 
-        Task<string> GetVersionAsync(CancellationToken cancellationToken = default);
+        Task<string?> GetVersionAsync(CancellationToken cancellationToken = default);
 
-        Task<string> GetVideoFormatAsync(CancellationToken cancellationToken = default);
+        Task<string?> GetVideoFormatAsync(CancellationToken cancellationToken = default);
 
-        Task<string> GetConfiguredVideoFormatAsync(CancellationToken cancellationToken = default);
+        Task<string?> GetConfiguredVideoFormatAsync(CancellationToken cancellationToken = default);
 
         Task<IReadOnlyList<CalneRelInputInfo>> GetInputsAsync(CancellationToken cancellationToken = default);
 
@@ -38,7 +38,12 @@ namespace evvoVel.Services
         /// Used before importing so a set already loaded in the mixer can be switched to instead of
         /// loaded twice.
         /// </summary>
-        Task<CalneRelInputInfo> FindExistingVirtualSetAsync(VirtualSet virtualSet, CancellationToken cancellationToken = default);
+        Task<CalneRelInputInfo?> FindExistingVirtualSetAsync(VirtualSet virtualSet, CancellationToken cancellationToken = default);
+
+        /// <summary>
+        /// Finds a loaded input by its title, ignoring case; null when none has it.
+        /// </summary>
+        Task<CalneRelInputInfo?> GetInputByTitleAsync(string title);
 
         Task<bool> RenameInputAsync(string inputRef, string name, CancellationToken cancellationToken = default);
 
@@ -53,9 +58,9 @@ namespace evvoVel.Services
         /// <summary>
         /// An inputName of null leaves the input name unset by the caller.
         /// </summary>
-        Task<CalneRelImportResult> ImportVideoAsync(string filePath, string inputName = null, CancellationToken cancellationToken = default);
+        Task<CalneRelImportResult> ImportVideoAsync(string filePath, string? inputName = null, CancellationToken cancellationToken = default);
 
-        Task<CalneRelImportResult> ImportImageAsync(string filePath, string inputName = null, CancellationToken cancellationToken = default);
+        Task<CalneRelImportResult> ImportImageAsync(string filePath, string? inputName = null, CancellationToken cancellationToken = default);
 
         Task<CalneRelImportResult> SwitchExistingVirtualSetToPreviewAsync(VirtualSet virtualSet, CancellationToken cancellationToken = default);
     }
