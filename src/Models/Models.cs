@@ -605,6 +605,13 @@ public sealed class SidebarListItem : ViewModelBase
         set => SetProperty(ref _isEditing, value);
     }
 
+    private bool _isSelected;
+    public bool IsSelected
+    {
+        get => _isSelected;
+        set => SetProperty(ref _isSelected, value);
+    }
+
     private string _editingTitle = string.Empty;
     public string EditingTitle
     {

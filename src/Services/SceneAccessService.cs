@@ -53,7 +53,7 @@ public static class SceneAccessService
             : _ticket is { Active: true } && _ticket.IssuedAtUtc.AddMinutes(1) > now;
     }
 
-    public static async Task<bool> RefreshAsync(string serverUrl, AccountSession session, bool force = false)
+    public static async Task<bool> RefreshAsync(string serverUrl, AccountSession session, bool forceRefresh = false)
     {
         if (session == null || !session.IsValid(DateTime.UtcNow)) return false;
         await RefreshGate.WaitAsync();
@@ -63,7 +63,7 @@ public static class SceneAccessService
             // The shortcut applies only to offline-authorised licences whose cached ticket still
             // matches token, licence, plan and account and was refreshed within five minutes.
             if (license.IsOfflineAuthorization
-                && !force
+                && !forceRefresh
                 && string.Equals(_lastToken, session.Token, StringComparison.Ordinal)
                 && _lastRefresh > DateTime.UtcNow.AddMinutes(-5)
                 && _ticket?.LicenseId == license.LicenseId

@@ -492,16 +492,16 @@ public partial class MainViewModel : ViewModelBase, IDisposable
                     AppendLog("INFO", "检测到本地场景缓存不完整，正在快速补充扫描场景库。");
                     // The rescan takes the place of the cloud list refresh on this path, and the
                     // method returns right after it.
-                    await ScanVirtualSetsAsync("缓存不完整补充扫描", invalidateScan: true);
+                    await ScanVirtualSetsAsync("缓存不完整补充扫描");
                     return;
                 }
 
-                await RefreshCloudSceneListOnlyAsync(promptDownload: false);
+                await RefreshCloudSceneListOnlyAsync();
                 return;
             }
 
             // Without a cache, the full scan is the only source of the scene list.
-            await ScanVirtualSetsAsync("首次启动扫描", invalidateScan: true);
+            await ScanVirtualSetsAsync("首次启动扫描");
         }
         catch (HttpRequestException ex)
         {
@@ -619,7 +619,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             {
                 AppendLog("WARN", $"云端权益同步失败，继续刷新云端场景：{ex.Message}");
             }
-            await RefreshCloudSceneListOnlyAsync(promptDownload: false);
+            await RefreshCloudSceneListOnlyAsync();
         }
         finally
         {
@@ -632,7 +632,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         await _cloudSceneRefreshGate.WaitAsync();
         try
         {
-            await RefreshCloudSceneListOnlyAsync(promptDownload: false);
+            await RefreshCloudSceneListOnlyAsync();
         }
         catch (Exception ex)
         {

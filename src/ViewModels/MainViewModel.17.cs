@@ -93,8 +93,8 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             "专业版精品场景",
             MessageBoxButton.YesNo,
             MessageBoxImage.Information,
-            okText: "查看专业版",
-            cancelText: "暂不升级");
+            primaryButtonText: "查看专业版",
+            secondaryButtonText: "暂不升级");
 
         if (result == MessageBoxResult.Yes)
         {

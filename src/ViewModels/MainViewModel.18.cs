@@ -574,7 +574,7 @@ namespace evvoVel.ViewModels
 			// all-failed runs leave the list as it is.
 			if (imported > 0 || activatedKeys > 0)
 			{
-				await ScanVirtualSetsAsync("导入场景库后刷新", preloadThumbnails: true);
+				await ScanVirtualSetsAsync("导入场景库后刷新");
 			}
 		}
 

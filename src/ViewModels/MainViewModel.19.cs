@@ -290,7 +290,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             SaveSettingsSilently();
             ConfigureFolderWatcher();
             AppendLog("INFO", "已清除自定义场景库路径，恢复为系统场景库。 ");
-            _ = ScanVirtualSetsAsync("场景库路径已清除", force: true);
+            _ = ScanVirtualSetsAsync("场景库路径已清除");
             return;
         }
 
@@ -318,7 +318,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         NewLibraryPathText = string.Empty;
         SaveSettingsSilently();
         ConfigureFolderWatcher();
-        _ = ScanVirtualSetsAsync("启动扫描", force: false);
+        _ = ScanVirtualSetsAsync("启动扫描");
     }
 
     private static string GetAvailablePackagePath(string libraryPath, string fileName)
@@ -441,7 +441,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         // 按用户行为语义：更换本地场景库路径 = 旧路径下本地场景不应再属于新路径。
         ResetLocalScenesForLibraryPathChange();
 
-        _ = ScanVirtualSetsAsync("场景库路径已更新", force: false);
+        _ = ScanVirtualSetsAsync("场景库路径已更新");
     }
 
     private void ResetLocalScenesForLibraryPathChange()
@@ -519,7 +519,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             SaveSettingsSilently();
             ConfigureFolderWatcher();
             AppendLog("INFO", "已清除我的场景扫描路径；原文件未删除。 ");
-            _ = ScanVirtualSetsAsync("我的场景路径已清除", force: true);
+            _ = ScanVirtualSetsAsync("我的场景路径已清除");
             return;
         }
 
@@ -538,7 +538,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         SaveSettingsSilently();
         ConfigureFolderWatcher();
         AppendLog("INFO", $"已更新我的场景扫描路径：{path}（不计入全部场景）");
-        _ = ScanVirtualSetsAsync("我的场景路径已更新", force: true);
+        _ = ScanVirtualSetsAsync("我的场景路径已更新");
     }
 
     /// <summary>
@@ -613,7 +613,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
 
         SaveSettingsSilently();
         ConfigureFolderWatcher();
-        _ = ScanVirtualSetsAsync("启动扫描", force: false);
+        _ = ScanVirtualSetsAsync("启动扫描");
     }
 
     private void ResetClientLibraryPath()

@@ -524,10 +524,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             async parameter => await OnOpenVirtualSetAsync(parameter),
             parameter => parameter is VirtualSet && !IsImporting);
         DownloadCloudSceneCommand = new RelayCommand(
-            async parameter => await DownloadCloudSceneAsync(
-                parameter as VirtualSet,
-                openAfterDownload: true,
-                userInitiated: true),
+            async parameter => await DownloadCloudSceneAsync(parameter as VirtualSet),
             parameter => parameter is VirtualSet cloudScene &&
                 cloudScene.IsCloudScene &&
                 !cloudScene.IsCloudSceneDownloaded &&
@@ -684,7 +681,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         ShowSettingsCommand = new RelayCommand(OnShowSettings);
         ShowHelpCommand = new RelayCommand(OnOpenHelpCenter);
         OpenSupportFromLicenseCommand = new RelayCommand(_ => OpenHelpCenter("support"));
-        AboutCommand = new RelayCommand(_ => OpenHelpCenter("about", adjustSize: true));
+        AboutCommand = new RelayCommand(_ => OpenHelpCenter("about", true));
         SelectHelpSectionCommand = new RelayCommand(OnSelectHelpSection);
         OpenHelpLinkCommand = new RelayCommand(
             OnOpenHelpLink,
@@ -711,7 +708,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             IsPrivacyPolicyDialogOpen = false;
             IsUserManualDialogOpen = true;
         });
-        CloseUserManualDialogCommand = new RelayCommand(_ => CloseHelpDocumentDialog());
+        CloseUserManualDialogCommand = new RelayCommand(_ => CloseHelpDocumentDialog(false));
         OpenPrivacyPolicyDialogCommand = new RelayCommand(_ =>
         {
             CaptureHelpDocumentOrigin();
@@ -722,7 +719,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             IsUserManualDialogOpen = false;
             IsPrivacyPolicyDialogOpen = true;
         });
-        ClosePrivacyPolicyDialogCommand = new RelayCommand(_ => CloseHelpDocumentDialog(restoreHelpCenter: true));
+        ClosePrivacyPolicyDialogCommand = new RelayCommand(_ => CloseHelpDocumentDialog(isPrivacyPolicy: true));
         CopySupportContactCommand = new RelayCommand(
             OnCopySupportContact,
             parameter => parameter is string text && !string.IsNullOrWhiteSpace(text));
@@ -833,7 +830,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             parameter => SelectedVirtualSet is not null && parameter is string);
         TestCalneRelConnectionCommand = new RelayCommand(
             async _ => await OnTestCalneRelConnectionAsync());
-        DetectCalneRelInstallationCommand = new RelayCommand(async _ => await DetectCalneRelInstallationAsync(userInitiated: true));
+        DetectCalneRelInstallationCommand = new RelayCommand(async _ => await DetectCalneRelInstallationAsync(showReminder: true));
         SaveSettingsCommand = new RelayCommand(OnSaveSettings);
         AddLibraryPathCommand = new RelayCommand(
             OnAddLibraryPath,

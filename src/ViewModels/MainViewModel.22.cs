@@ -674,7 +674,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         OnPropertyChanged(nameof(PrimaryLibraryPath));
         SaveSettingsSilently();
         ConfigureFolderWatcher();
-        ScanVirtualSetsAsync("场景库扫描路径数量已变化", forceRefresh: true);
+        ScanVirtualSetsAsync("场景库扫描路径数量已变化");
     }
 
     #endregion
@@ -693,7 +693,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         }
 
         _autoScanTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(intervalSeconds) };
-        _autoScanTimer.Tick += async (_, _) => await ScanVirtualSetsAsync("自动扫描", forceRefresh: true);
+        _autoScanTimer.Tick += async (_, _) => await ScanVirtualSetsAsync("自动扫描");
         _autoScanTimer.Start();
     }
 

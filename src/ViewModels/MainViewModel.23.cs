@@ -149,7 +149,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             // The reason is cleared before the scan starts, so a reason set during the scan
             // belongs to the next run.
             _pendingFolderChangeReason = string.Empty;
-            await ScanVirtualSetsAsync(reason, isAutomatic: true);
+            await ScanVirtualSetsAsync(reason);
         };
     }
 
@@ -615,7 +615,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             // the exit path, get the same task, so the workspace is shut down once. The lock keeps
             // two callers from each starting a task.
             return _workspaceShutdownTask ??=
-                Task.Run(() => _workspaceManager.ShutdownAsync(disposing: true));
+                Task.Run(() => _workspaceManager.ShutdownAsync(_workspaceManager.PersistenceEnabled));
         }
     }
 

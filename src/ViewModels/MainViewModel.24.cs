@@ -626,7 +626,7 @@ namespace evvoVel.ViewModels
 
         private async void DownloadCloudSceneCommandImpl(object? parameter)
         {
-            await DownloadCloudSceneAsync(parameter as VirtualSet, reportResult: true, promptOnSuccess: true);
+            await DownloadCloudSceneAsync(parameter as VirtualSet);
         }
 
         private bool CanDownloadCloudScene(object? parameter)
@@ -737,7 +737,7 @@ namespace evvoVel.ViewModels
 
         private async void RefreshScenesCommandImpl(object? parameter)
         {
-            await ScanVirtualSetsAsync("Manual refresh", forceRescan: false);
+            await ScanVirtualSetsAsync("Manual refresh");
         }
 
         private async void RefreshCalneRelStatusCommandImpl(object? parameter)
@@ -961,7 +961,7 @@ namespace evvoVel.ViewModels
         /// </summary>
         private void CloseUserManualCommandImpl(object? parameter)
         {
-            CloseHelpDocumentDialog(restoreHelpCenter: false);
+            CloseHelpDocumentDialog(isPrivacyPolicy: false);
         }
 
         private void OpenPrivacyPolicyCommandImpl(object? parameter)
@@ -977,7 +977,7 @@ namespace evvoVel.ViewModels
 
         private void ClosePrivacyPolicyCommandImpl(object? parameter)
         {
-            CloseHelpDocumentDialog(restoreHelpCenter: true);
+            CloseHelpDocumentDialog(isPrivacyPolicy: true);
         }
 
         private void OpenSupportWechatQrCommandImpl(object? parameter)

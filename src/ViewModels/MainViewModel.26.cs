@@ -99,6 +99,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             if (result.Status == CalneRelImportStatus.Success)
             {
                 SceneImportAnalytics.Record(LicenseServerUrl, _accountSession?.Token ?? string.Empty, item.CloudSceneId);
+                RecordSuccessfulTrialImport();
             }
 
             // The rename runs only when the returned title differs from the scene name, ignoring

@@ -739,7 +739,7 @@ namespace evvoVel.ViewModels
                     !_licenseState.DeviceBound &&
                     string.Equals(_licenseState.DeviceAction, "BIND_REQUIRED", StringComparison.OrdinalIgnoreCase))
                 {
-                    await EnsureCurrentDeviceBoundAsync(session.Token);
+                    await EnsureCurrentDeviceBoundAsync(session.Token, 4);
                 }
             }
             catch

@@ -384,7 +384,7 @@ namespace evvoVel.ViewModels
             }
 
             StartCalneRelImportUiWarmup();
-            await ImportVirtualSetAsync(set, CalneRelImportTarget.Preview, true, "导入前");
+            await ImportVirtualSetAsync(set, "导入前", CalneRelImportTarget.Preview, true);
         }
 
         public string SectionTitleDisplayText => IsEnglish

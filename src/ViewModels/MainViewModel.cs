@@ -113,7 +113,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
                     throw new OperationCanceledException("账号已切换，请重新同步场景。");
                 }
             }
-            await RefreshCloudSceneListOnlyAsync(forceRefresh: true).ConfigureAwait(true);
+            await RefreshCloudSceneListOnlyAsync(forceNetworkRefresh: true).ConfigureAwait(true);
             await RefreshPremiumQuotaAsync().ConfigureAwait(true);
             // A null session skips both the token check and the access refresh. The catalogue and
             // quota refreshes above still run.
