@@ -599,6 +599,11 @@ public class VirtualSetScannerService : IVirtualSetScannerService
             var xmlPath = FindVirtualSetXmlPath(folderPath);
             var previewImagePath = Path.Combine(folderPath, ThumbnailFileName);
 
+            if (xmlPath != null && !File.Exists(previewImagePath) && File.Exists(Path.Combine(folderPath, SecureThumbnailFileName)))
+            {
+                ReportProtectedExport(folderPath);
+            }
+
             if (xmlPath == null || !File.Exists(previewImagePath))
             {
                 continue;
@@ -622,6 +627,21 @@ public class VirtualSetScannerService : IVirtualSetScannerService
             folderSet.RefreshTags();
             results.Add(folderSet);
         }
+    }
+
+    /// <summary>
+    /// config.xml beside a.tmp and no thumbnail.jpg is the secure layout of the protected drive,
+    /// copied out of it. The signature is the first hashed file name (32 lowercase hex), which
+    /// identifies the package.
+    /// </summary>
+    private static void ReportProtectedExport(string folderPath)
+    {
+        var signature = Directory.EnumerateFiles(folderPath)
+            .Select(Path.GetFileNameWithoutExtension)
+            .Where(name => name is { Length: 32 } && name.All(char.IsAsciiHexDigitLower))
+            .Order(StringComparer.Ordinal)
+            .FirstOrDefault();
+        ProtectedDriveSecurityEventMonitor.ReportProtectedExportDetected(folderPath, signature ?? string.Empty);
     }
 
     /// <summary>
