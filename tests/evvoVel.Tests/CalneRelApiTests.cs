@@ -7,6 +7,8 @@ using JunctionResult = evvoVel.Services.CalneRelVirtualSetJunctionService.Juncti
 
 namespace evvoVel.Tests;
 
+// ProtectedDriveTests starts a process named calneRel, which IsProcessRunning would see.
+[Collection("calneRel processes")]
 public class CalneRelApiTests
 {
     /// <summary>Plays calneRel's Web Controller: the state document and the functions the service calls.</summary>

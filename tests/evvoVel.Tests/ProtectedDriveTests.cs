@@ -14,6 +14,7 @@ namespace evvoVel.Tests;
 /// of this process, of a process named calneRel (a copy of sleep, which the policy trusts by its
 /// name) and of process 1 (never calneRel).
 /// </summary>
+[Collection("calneRel processes")]
 public sealed class ProtectedDriveTests : IDisposable
 {
     private const string Workspace = @"RSCache\0123456789ABCDEF";
