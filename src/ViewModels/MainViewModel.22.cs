@@ -63,6 +63,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     public void StartBackgroundRefresh()
     {
         ConfigureFolderWatcher();
+        _ = StartEncryptedSceneRestore();
         // This check is started without awaiting it, so the other timers are configured without
         // waiting for it.
         RefreshMissingLocalScenesAsync("启动轻量校验");
@@ -75,6 +76,60 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         ConfigureAnnouncementRefreshTimer();
         ConfigureEntitlementRefreshTimer();
         _ = RefreshAccountSessionAfterStartupAsync();
+    }
+
+    /// <summary>The protected sessions and container volumes kept from the last run are mounted once.</summary>
+    private Task StartEncryptedSceneRestore()
+    {
+        lock (_encryptedRestoreSync)
+        {
+            return _encryptedRestoreTask ??= Task.Run(async () =>
+            {
+                try
+                {
+                    await _workspaceManager.RestorePersistentSessionsAsync(_applicationLifetimeCts.Token);
+                    OblevikMountRegistry.Shared.RestorePersistedMounts();
+                }
+                catch (OperationCanceledException)
+                {
+                }
+                catch (Exception ex)
+                {
+                    AppendLog("WARN", "恢复加密场景安全虚拟盘失败：" + ex.Message);
+                }
+            });
+        }
+    }
+
+    /// <summary>
+    /// After a scan, the most recently used protected scenes are put on the secure drive ahead of
+    /// their import, once per run.
+    /// </summary>
+    private Task StartEncryptedDrivePreparation()
+    {
+        var candidates = _allVirtualSets
+            .Where(set => set.IsEncryptedPackage && set.IsEncryptedPackageReadable)
+            .OrderByDescending(set => set.LastUsedAt ?? DateTime.MinValue)
+            .Take(StartupEncryptedSceneRestoreLimit)
+            .ToList();
+        lock (_encryptedDrivePreparationSync)
+        {
+            return _encryptedDrivePreparationTask ??= Task.Run(async () =>
+            {
+                try
+                {
+                    await StartEncryptedSceneRestore();
+                    await _workspaceManager.PrimeEncryptedScenesAsync(candidates, _applicationLifetimeCts.Token);
+                }
+                catch (OperationCanceledException)
+                {
+                }
+                catch (Exception ex)
+                {
+                    AppendLog("WARN", "预备加密场景安全虚拟盘失败：" + ex.Message);
+                }
+            });
+        }
     }
 
     private async Task RefreshAccountSessionAfterStartupAsync()

@@ -330,6 +330,7 @@ namespace evvoVel.ViewModels
                 }
 
                 AppendLog("INFO", $"扫描完成 {scanStartedAt:HH:mm:ss}，新增 {addedCount} / 删除 {removedCount} / 修改 {changedCount}，当前 {uniqueScannedSets.Count} 个场景。");
+                _ = StartEncryptedDrivePreparation();
                 SceneScanProgress = 100;
                 SceneScanProgressText = $"扫描完成，共发现 {uniqueScannedSets.Count} 个场景";
             }
