@@ -505,6 +505,20 @@ public class App : System.Windows.Application
 
             await trialSync;
 
+            // The first start asks for a nickname and contact before the main window; leaving it exits.
+            var settingsService = new AppSettingsService();
+            var settings = settingsService.Load();
+            if (!settings.FirstRunSetupCompleted)
+            {
+                splash.Topmost = false;
+                if (new FirstRunLoginWindow(settingsService, settings).ShowDialog() != true)
+                {
+                    splash.Close();
+                    Current.Shutdown(0);
+                    return;
+                }
+            }
+
             var mainWindow = new MainWindow
             {
                 // Do not activate the main window until it has been presented.
