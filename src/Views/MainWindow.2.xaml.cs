@@ -20,7 +20,6 @@ using System.Windows.Media.Imaging;
 using evvoVel.Controls;
 using evvoVel.Helpers;
 using evvoVel.Models;
-using evvoVel.Resources;
 using evvoVel.ViewModels;
 using evvoVel.Services;
 using MessageBox = System.Windows.MessageBox;
@@ -106,7 +105,7 @@ namespace evvoVel.Views
             // menu close. A refresh is queued only once the last open menu has closed.
             await Dispatcher.InvokeAsync(() =>
             {
-                ResetTransientInputState(replayPendingMouseDown: true);
+                ResetTransientInputState(releaseMouseCapture: true);
                 if (_openContextMenus.Count == 0)
                 {
                     QueueVisiblePreviewRefresh();
@@ -118,13 +117,13 @@ namespace evvoVel.Views
             await Task.Delay(80);
             if (_openContextMenus.Count == 0)
             {
-                ResetTransientInputState(replayPendingMouseDown: true);
+                ResetTransientInputState(releaseMouseCapture: true);
             }
 
             await Task.Delay(160);
             if (_openContextMenus.Count == 0)
             {
-                ResetTransientInputState(replayPendingMouseDown: true);
+                ResetTransientInputState(releaseMouseCapture: true);
             }
         }
         private void OnUiResponsivenessTimerTick(object? sender, EventArgs e)
@@ -151,7 +150,7 @@ namespace evvoVel.Views
                     || capturedObject is ContextMenu))
             {
                 _viewModel.AppendUiDiagnostic($"已清理残留鼠标捕获：{capturedObject.GetType().Name}。");
-                ResetTransientInputState(replayPendingMouseDown: true);
+                ResetTransientInputState(releaseMouseCapture: true);
             }
 
             // A gap is logged only while this window is active.

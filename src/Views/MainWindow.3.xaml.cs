@@ -687,7 +687,7 @@ namespace evvoVel.Views
                         translateTransform.Y = 0;
                     }
 
-                    UpdateResponsiveDialogBounds(restoreDefaultIfTooSmall: false);
+                    UpdateResponsiveDialogBounds(resetSettingsPosition: false);
                 }), DispatcherPriority.Loaded);
             }
         }

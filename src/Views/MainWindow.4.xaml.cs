@@ -258,7 +258,7 @@ public partial class MainWindow : Window
                 }
             }
 
-            if (closeAction == CloseSoftwareAction.MinimizeToNotificationArea)
+            if (closeAction == CloseSoftwareAction.MinimizeToTray)
             {
                 e.Cancel = true;
                 MinimizeToTray();
