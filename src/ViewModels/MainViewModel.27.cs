@@ -118,48 +118,28 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         }
     }
 
-    private void SaveSceneCache()
-    {
-        var records = _allVirtualSets.Select(ToCacheRecord).ToList();
-        _sceneCacheSaveGate.Wait();
-        try
-        {
-            WriteSceneCache(records);
-        }
-        finally
-        {
-            _sceneCacheSaveGate.Release();
-        }
-    }
+    private void SaveSceneCache() => WriteSceneCache(_allVirtualSets.Select(ToCacheRecord).ToList());
 
     /// <summary>The records are taken on the calling thread; the file is written in the background.</summary>
     private void ScheduleSceneCacheSave()
     {
         var records = _allVirtualSets.Select(ToCacheRecord).ToList();
-        _ = Task.Run(async () =>
-        {
-            await _sceneCacheSaveGate.WaitAsync().ConfigureAwait(false);
-            try
-            {
-                WriteSceneCache(records);
-            }
-            finally
-            {
-                _sceneCacheSaveGate.Release();
-            }
-        });
+        _ = Task.Run(() => WriteSceneCache(records));
     }
 
+    /// <summary>One writer at a time, so a background save and a direct save never interleave.</summary>
     private void WriteSceneCache(List<VirtualSetCacheRecord> records)
     {
+        _sceneCacheSaveGate.Wait();
         try
         {
             Directory.CreateDirectory(DataDirectory);
             foreach (var record in records.Where(record => record.PreviewImageBytes is { Length: > 0 }))
             {
-                // Package previews live only inside the package, so a copy is kept beside the cache.
+                // Package previews live only inside the package, so a copy is kept beside the cache,
+                // named by its content so a replaced package never shows an old preview.
                 Directory.CreateDirectory(ScenePreviewCacheDirectory);
-                var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(record.FolderPath)));
+                var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(record.PreviewImageBytes));
                 record.PreviewCachePath = Path.Combine(ScenePreviewCacheDirectory, hash[..16] + ".jpg");
                 if (!File.Exists(record.PreviewCachePath))
                 {
@@ -174,6 +154,10 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         catch (Exception ex)
         {
             AppendLog("WARN", $"保存场景缓存失败：{ex.Message}");
+        }
+        finally
+        {
+            _sceneCacheSaveGate.Release();
         }
     }
 
