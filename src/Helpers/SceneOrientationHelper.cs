@@ -40,9 +40,3 @@ public static class SceneOrientationHelper
                Math.Sign(height - width) == wanted;
     }
 }
-
-public enum CalneRelMirrorLogMode
-{
-    Simple,
-    Debug
-}

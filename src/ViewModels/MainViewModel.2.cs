@@ -681,7 +681,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         ShowSettingsCommand = new RelayCommand(OnShowSettings);
         ShowHelpCommand = new RelayCommand(OnOpenHelpCenter);
         OpenSupportFromLicenseCommand = new RelayCommand(_ => OpenHelpCenter("support"));
-        AboutCommand = new RelayCommand(_ => OpenHelpCenter("about", true));
+        AboutCommand = new RelayCommand(_ => OpenHelpCenter("about"));
         SelectHelpSectionCommand = new RelayCommand(OnSelectHelpSection);
         OpenHelpLinkCommand = new RelayCommand(
             OnOpenHelpLink,

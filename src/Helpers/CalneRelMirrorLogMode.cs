@@ -1,0 +1,7 @@
+namespace evvoVel.Helpers;
+
+public enum CalneRelMirrorLogMode
+{
+    Simple,
+    Debug
+}
