@@ -575,6 +575,10 @@ public sealed class VirtualSetCacheRecord
     public bool IsVerifiedCloudPackage { get; set; }
     public string EncryptedPackagePath { get; set; }
     public string EncryptedConfigRelativePath { get; set; } = "config.xml";
+    public bool IsEncryptedPackageReadable { get; set; } = true;
+    public bool IsOblevikPackage { get; set; }
+    public string OblevikPackagePath { get; set; }
+    public string OblevikSceneRelativePath { get; set; } = string.Empty;
     public string XrType { get; set; } = "3D";
     public string LibraryCategory { get; set; } = string.Empty;
     public bool HasAnimationFiles { get; set; }

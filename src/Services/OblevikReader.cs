@@ -14,6 +14,9 @@ public sealed class OblevikReader : IDisposable
     private readonly ZipArchive _archive;
     private readonly Dictionary<string, ZipArchiveEntry> _entries = new(StringComparer.OrdinalIgnoreCase);
     private readonly object _sync = new();
+    private ZipArchiveEntry? _openEntry;
+    private Stream? _openStream;
+    private long _openPosition;
 
     internal OblevikReader(string path)
     {
@@ -72,7 +75,18 @@ public sealed class OblevikReader : IDisposable
 
         lock (_sync)
         {
-            using var stream = entry.Open();
+            // The open entry stream is kept for the next read, so sequential reads of a compressed
+            // entry go on from where the last one ended; it is reopened for another entry, or
+            // when a compressed entry is read from an earlier offset.
+            if (_openEntry != entry || _openStream is null || (!_openStream.CanSeek && offset < _openPosition))
+            {
+                _openStream?.Dispose();
+                _openStream = entry.Open();
+                _openEntry = entry;
+                _openPosition = 0;
+            }
+
+            var stream = _openStream;
             if (stream.CanSeek)
             {
                 stream.Seek(offset, SeekOrigin.Begin);
@@ -81,14 +95,14 @@ public sealed class OblevikReader : IDisposable
             {
                 // Compressed entries cannot seek, so the bytes before offset are read and dropped.
                 var skip = new byte[81920];
-                while (offset > 0)
+                while (_openPosition < offset)
                 {
-                    var skipped = stream.Read(skip, 0, (int)Math.Min(skip.Length, offset));
+                    var skipped = stream.Read(skip, 0, (int)Math.Min(skip.Length, offset - _openPosition));
                     if (skipped == 0)
                     {
                         return 0;
                     }
-                    offset -= skipped;
+                    _openPosition += skipped;
                 }
             }
 
@@ -98,11 +112,16 @@ public sealed class OblevikReader : IDisposable
             {
                 total += read;
             }
+            _openPosition = offset + total;
             return total;
         }
     }
 
-    public void Dispose() => _archive.Dispose();
+    public void Dispose()
+    {
+        _openStream?.Dispose();
+        _archive.Dispose();
+    }
 
     private static string Normalize(string path) => path.Replace('/', '\\').Trim('\\');
 }

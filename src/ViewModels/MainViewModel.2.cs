@@ -841,6 +841,9 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             OnRemoveLibraryPath,
             parameter => parameter is string);
         ImportEncryptedPackageCommand = new RelayCommand(async _ => await OnImportEncryptedPackageAsync());
+        EncryptLibraryCommand = new RelayCommand(
+            async _ => await OnEncryptLibraryAsync(),
+            _ => !IsImporting && !IsScanning && Directory.Exists(PrimaryLibraryPath));
         ExportCurrentSceneListPdfCommand = new RelayCommand(
             async _ => await OnExportCurrentSceneListPdfAsync(),
             _ => !IsExportingScenePdf);

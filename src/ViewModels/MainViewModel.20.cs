@@ -362,7 +362,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             .Cast<VirtualSet>()
             .GroupBy(scene => scene.EncryptedPackagePath, StringComparer.OrdinalIgnoreCase)
             .Select(group => group.First())
-            .Take(3)
+            .Take(StartupEncryptedSceneRestoreLimit)
             .ToArray();
     }
 

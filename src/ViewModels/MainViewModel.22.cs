@@ -107,11 +107,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     /// </summary>
     private Task StartEncryptedDrivePreparation()
     {
-        var candidates = _allVirtualSets
-            .Where(set => set.IsEncryptedPackage && set.IsEncryptedPackageReadable)
-            .OrderByDescending(set => set.LastUsedAt ?? DateTime.MinValue)
-            .Take(StartupEncryptedSceneRestoreLimit)
-            .ToList();
+        var candidates = GetStartupEncryptedScenes();
         lock (_encryptedDrivePreparationSync)
         {
             return _encryptedDrivePreparationTask ??= Task.Run(async () =>

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Input;
 using evvoVel.Core;
@@ -13,9 +14,7 @@ namespace evvoVel.ViewModels;
 /// </summary>
 public partial class MainViewModel : ViewModelBase, IDisposable
 {
-    public ICommand EncryptLibraryCommand => new RelayCommand(
-        async _ => await OnEncryptLibraryAsync(),
-        _ => !IsImporting && !IsScanning && Directory.Exists(PrimaryLibraryPath));
+    public ICommand EncryptLibraryCommand { get; }
 
     private static IEnumerable<string> GetPlainSceneFolders(string categoryFolder) =>
         Directory.EnumerateDirectories(categoryFolder).Where(folder =>
@@ -44,31 +43,43 @@ public partial class MainViewModel : ViewModelBase, IDisposable
 
         var backupRoot = Path.Combine(Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar)) ?? root, "场景备份");
         var packed = 0;
-        foreach (var category in selection.CategoryNames)
+        var failed = 0;
+        // Paired with EndManagedLibraryMutation in finally, so the folder watcher does not rescan
+        // while packages are half written.
+        BeginManagedLibraryMutation();
+        try
         {
-            foreach (var folder in GetPlainSceneFolders(Path.Combine(root, category)).ToList())
+            foreach (var category in selection.CategoryNames)
             {
-                var packagePath = folder + ".rsvs";
-                try
+                foreach (var folder in GetPlainSceneFolders(Path.Combine(root, category)).ToList())
                 {
-                    await _packageService.PackFolderAsync(folder, packagePath, _applicationLifetimeCts.Token);
-                    if (selection.MoveOriginalToBackup)
+                    var packagePath = folder + ".rsvs";
+                    try
                     {
-                        var backupPath = Path.Combine(backupRoot, category, Path.GetFileName(folder));
-                        Directory.CreateDirectory(Path.GetDirectoryName(backupPath)!);
-                        Directory.Move(folder, backupPath);
-                    }
+                        await _packageService.PackFolderAsync(folder, packagePath, _applicationLifetimeCts.Token);
+                        if (selection.MoveOriginalToBackup)
+                        {
+                            var backupPath = Path.Combine(backupRoot, category, Path.GetFileName(folder));
+                            Directory.CreateDirectory(Path.GetDirectoryName(backupPath)!);
+                            Directory.Move(folder, backupPath);
+                        }
 
-                    packed++;
-                }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
-                {
-                    AppendLog("ERROR", $"加密场景失败：{Path.GetFileName(folder)}（{ex.Message}）");
+                        packed++;
+                    }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or CryptographicException)
+                    {
+                        failed++;
+                        AppendLog("ERROR", $"加密场景失败：{Path.GetFileName(folder)}（{BuildEncryptedPackageFailureMessage(ex)}）");
+                    }
                 }
             }
         }
+        finally
+        {
+            EndManagedLibraryMutation();
+        }
 
-        AppendLog("INFO", $"已加密 {packed} 个场景。");
+        AppendLog("INFO", $"场景库加密完成：成功 {packed} / 失败 {failed}");
         await ScanVirtualSetsAsync("加密场景库后刷新");
     }
 }

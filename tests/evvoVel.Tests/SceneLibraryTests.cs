@@ -1,8 +1,12 @@
 using System.IO.Compression;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using evvoVel.Models;
 using evvoVel.Services;
+using evvoVel.ViewModels;
 using Xunit;
 
 namespace evvoVel.Tests;
@@ -121,6 +125,59 @@ public sealed class SceneLibraryTests : IDisposable
 
         Assert.Equal(("B", "Talk", "1280 × 720 (16:9)"), (set.Name, set.Category, set.Resolution));
         Assert.Equal(Path.Combine(library, "Talk", "a.oblevik") + "|B", set.FolderPath);
+    }
+
+    [Fact]
+    public void A_deflated_container_entry_read_in_pieces_gives_its_bytes_in_order_and_again_from_the_start()
+    {
+        var path = Path.Combine(_root, "clip.oblevik");
+        var content = Encoding.UTF8.GetBytes(string.Concat(Enumerable.Range(0, 40000).Select(i => $"{i % 997};")));
+        using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+        {
+            using (var stream = zip.CreateEntry("manifest.json").Open())
+            {
+                JsonSerializer.Serialize(stream, new { CategoryName = "Sport" });
+            }
+            using (var stream = zip.CreateEntry("Arena/clip.mp4", CompressionLevel.Optimal).Open())
+            {
+                stream.Write(content);
+            }
+        }
+        using var reader = new OblevikContainerService().Open(path);
+        var read = new List<byte>();
+        var buffer = new byte[4096];
+        int count;
+        while ((count = reader.Read("Arena/clip.mp4", read.Count, buffer)) > 0)
+        {
+            read.AddRange(buffer.Take(count));
+        }
+
+        Assert.Equal(content, read);
+        Assert.Equal(buffer.Length, reader.Read("Arena/clip.mp4", 10, buffer));
+        Assert.Equal(content.Skip(10).Take(buffer.Length), buffer);
+    }
+
+    [Fact]
+    public void A_cached_container_scene_and_locked_package_come_back_as_they_were()
+    {
+        // The mapping that writes and reads scene-cache.json; the rest of MainViewModel needs WPF.
+        var viewModel = (MainViewModel)RuntimeHelpers.GetUninitializedObject(typeof(MainViewModel));
+        typeof(MainViewModel).GetField("_virtualSetFingerprints", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(viewModel, new Dictionary<string, string>());
+        var toRecord = typeof(MainViewModel).GetMethod("ToCacheRecord", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var fromRecord = typeof(MainViewModel).GetMethod("FromCacheRecord", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var container = new VirtualSet
+        {
+            Name = "B", FolderPath = "/library/a.oblevik|B", IsOblevikPackage = true,
+            OblevikPackagePath = "/library/a.oblevik", OblevikSceneRelativePath = "B"
+        };
+        var locked = new VirtualSet { Name = "Desk", FolderPath = "/library/Desk.rsvs", IsEncryptedPackage = true, IsEncryptedPackageReadable = false };
+
+        var json = JsonSerializer.Serialize(new[] { container, locked }.Select(set => toRecord.Invoke(viewModel, [set])).Cast<VirtualSetCacheRecord>().ToList());
+        var restored = JsonSerializer.Deserialize<List<VirtualSetCacheRecord>>(json)!.Select(record => (VirtualSet)fromRecord.Invoke(null, [record])!).ToList();
+
+        Assert.Equal((true, "/library/a.oblevik", "B", true), (restored[0].IsOblevikPackage, restored[0].OblevikPackagePath, restored[0].OblevikSceneRelativePath, restored[0].IsEncryptedPackageReadable));
+        Assert.Equal((false, true, false), (restored[1].IsOblevikPackage, restored[1].IsEncryptedPackage, restored[1].IsEncryptedPackageReadable));
     }
 
     private static string Scene(string folder, bool thumbnail = true)
