@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.InteropServices;
+using System.Xml;
 using System.Xml.Linq;
 using evvoVel.Models;
 using JunctionResult = evvoVel.Services.CalneRelVirtualSetJunctionService.JunctionOperationResult;
@@ -161,7 +162,7 @@ public sealed class CalneRelApiService : IVMixApiService, IDisposable
 
     /// <summary>
     /// Reads the format from the host's own settings file (%AppData%\calneRel\settings.xml), without
-    /// the API; null when there is none.
+    /// the API; null when there is none or it cannot be read.
     /// </summary>
     public Task<string?> GetConfiguredVideoFormatAsync(CancellationToken cancellationToken = default)
     {
@@ -171,8 +172,15 @@ public sealed class CalneRelApiService : IVMixApiService, IDisposable
             return Task.FromResult<string?>(null);
         }
 
-        var format = XDocument.Load(settingsPath).Descendants("videoFormat").FirstOrDefault()?.Value;
-        return Task.FromResult(NullIfBlank(format));
+        try
+        {
+            var format = XDocument.Load(settingsPath).Descendants("videoFormat").FirstOrDefault()?.Value;
+            return Task.FromResult(NullIfBlank(format));
+        }
+        catch (Exception ex) when (ex is XmlException or IOException or UnauthorizedAccessException)
+        {
+            return Task.FromResult<string?>(null);
+        }
     }
 
     public async Task<IReadOnlyList<CalneRelInputInfo>> GetInputsAsync(CancellationToken cancellationToken = default)

@@ -4,8 +4,8 @@ using System.Diagnostics;
 namespace evvoVel.Services;
 
 /// <summary>
-/// Decides which processes may read protected files on the secure drives: only the calneRel
-/// host, recognised by its process name. Looking a process up by id is slow, and Dokan asks on
+/// Decides which processes may read protected files on the secure drives: the calneRel host,
+/// recognised by its process name, and this program's own process, which prepares the import. Looking a process up by id is slow, and Dokan asks on
 /// every callback, so trusted processes are remembered until they exit.
 /// </summary>
 public static class CalnerelProcessAccessPolicy
@@ -23,6 +23,11 @@ public static class CalnerelProcessAccessPolicy
         if (processId <= 0)
         {
             return false;
+        }
+
+        if (processId == Environment.ProcessId)
+        {
+            return true;
         }
 
         if (TrustedProcesses.TryGetValue(processId, out var known))

@@ -524,7 +524,14 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             async parameter => await OnOpenVirtualSetAsync(parameter),
             parameter => parameter is VirtualSet && !IsImporting);
         DownloadCloudSceneCommand = new RelayCommand(
-            async parameter => await DownloadCloudSceneAsync(parameter as VirtualSet),
+            async parameter =>
+            {
+                // A scene the user downloads is opened once it is on disk.
+                if (await DownloadCloudSceneAsync(parameter as VirtualSet))
+                {
+                    await OnOpenVirtualSetAsync(parameter);
+                }
+            },
             parameter => parameter is VirtualSet cloudScene &&
                 cloudScene.IsCloudScene &&
                 !cloudScene.IsCloudSceneDownloaded &&

@@ -125,6 +125,12 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             // Runs on every path, including early returns, so import access is completed even when
             // nothing was imported.
             _workspaceManager.CompleteImportAccess(item);
+            // A failed or cancelled import after calneRel answered leaves the light on Connecting;
+            // calneRel is still there, so it goes back to Connected.
+            if (CalneRelStatus.State == CalneRelConnectionState.Connecting)
+            {
+                CalneRelStatus.State = CalneRelConnectionState.Connected;
+            }
             if (acquiredOperationGate)
             {
                 _calnerelOperationGate.Release();

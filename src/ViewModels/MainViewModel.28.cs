@@ -61,6 +61,11 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         AppendLog("WARN", $"{logPrefix}：calneRel 未运行或 Web Controller 不可用（{item.Name}）。");
         CalneRelStatus.State = CalneRelConnectionState.Disconnected;
         var result = DialogService.Show<CalnerelNotRunningDialog>(Application.Current?.MainWindow!, OnLaunchCalneRelAsync);
+        if (!result.Started)
+        {
+            // The import stops here, so the "importing" toast is closed.
+            ImportStatusRequested?.Invoke(new ImportStatusNotification(ImportStatusKind.Close, item.Name, ""));
+        }
         return result.Started;
     }
 

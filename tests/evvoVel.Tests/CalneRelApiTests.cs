@@ -148,6 +148,30 @@ public class CalneRelApiTests
     }
 
     [Fact]
+    public async Task An_unreadable_calneRel_settings_file_gives_no_configured_format()
+    {
+        // Off Windows %AppData% follows $XDG_CONFIG_HOME.
+        var config = Directory.CreateTempSubdirectory("calnerel-config").FullName;
+        var previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        try
+        {
+            var settings = Path.Combine(Directory.CreateDirectory(Path.Combine(config, "calneRel")).FullName, "settings.xml");
+            var api = new CalneRelApiService((_, _) => { }, "http://127.0.0.1:1/api/");
+            File.WriteAllText(settings, "<settings><videoFormat>1080p50</videoFormat></settings>");
+            Assert.Equal("1080p50", await api.GetConfiguredVideoFormatAsync());
+
+            File.WriteAllText(settings, "<settings><videoFormat>1080p");
+            Assert.Null(await api.GetConfiguredVideoFormatAsync());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous);
+            Directory.Delete(config, true);
+        }
+    }
+
+    [Fact]
     public void The_configured_executable_is_used_when_it_exists()
     {
         var exe = Path.GetTempFileName();

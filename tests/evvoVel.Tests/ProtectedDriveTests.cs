@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
@@ -139,6 +140,29 @@ public sealed class ProtectedDriveTests : IDisposable
 
         var detected = Assert.Single(events);
         Assert.Equal(("PROTECTED_SCENE_EXPORT_DETECTED", 16), (detected.EventType, detected.ResourceSignature.Length));
+    }
+
+    [Fact]
+    public void The_program_itself_reads_a_mounted_container_while_other_processes_are_refused()
+    {
+        var path = Path.Combine(_root, "sport.oblevik");
+        using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+        {
+            using (var writer = new StreamWriter(zip.CreateEntry("manifest.json").Open()))
+                writer.Write("{\"CategoryName\":\"Sport\"}");
+            using (var writer = new StreamWriter(zip.CreateEntry("Arena/config.xml").Open()))
+                writer.Write("<scene />");
+        }
+        using var mount = new OblevikFileSystem(new OblevikContainerService().Open(path));
+        var config = @"\Arena\config.xml";
+        var buffer = new byte[32];
+
+        Assert.Equal(DokanResult.AccessDenied, mount.CreateFile(config, FileAccess.GenericRead, FileShare.Read, FileMode.Open, FileOptions.None, FileAttributes.Normal, new Caller(1)));
+        Assert.Equal(DokanResult.AccessDenied, mount.ReadFile(config, buffer, out _, 0, new Caller(1)));
+        var self = new Caller(Environment.ProcessId);
+        Assert.Equal(DokanResult.Success, mount.CreateFile(config, FileAccess.GenericRead, FileShare.Read, FileMode.Open, FileOptions.None, FileAttributes.Normal, self));
+        Assert.Equal(DokanResult.Success, mount.ReadFile(config, buffer, out var read, 0, self));
+        Assert.Equal("<scene />", Encoding.UTF8.GetString(buffer, 0, read));
     }
 
     private async Task<string> Pack(string name)
