@@ -44,7 +44,8 @@ public sealed class ClientAnnouncementService
     /// <summary>
     /// Asks the server for the current announcement. The server answers 200 with the announcement
     /// as JSON, or with an empty body, <c>null</c> or 204 when there is none. Every answer is cached;
-    /// a failed request (network, non-2xx, unreadable body) leaves the cache as it was.
+    /// a failed request (network, non-2xx, unreadable body, an address that is not http) leaves the
+    /// cache as it was.
     /// </summary>
     public async Task<ClientAnnouncementRefreshResult> RefreshAsync(string serverUrl, string? accountToken, DateTimeOffset? accountCreatedAtUtc)
     {
@@ -70,7 +71,7 @@ public sealed class ClientAnnouncementService
             var body = response.StatusCode == HttpStatusCode.NoContent ? string.Empty : await response.Content.ReadAsStringAsync();
             announcement = string.IsNullOrWhiteSpace(body) ? null : JsonSerializer.Deserialize<ClientAnnouncement>(body, JsonOptions);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or UriFormatException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or UriFormatException or NotSupportedException)
         {
             return new ClientAnnouncementRefreshResult(false, null);
         }

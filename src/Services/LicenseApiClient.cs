@@ -268,20 +268,20 @@ public sealed class LicenseApiClient
                 return result;
             }
         }
-        catch (JsonException) when (!response.IsSuccessStatusCode)
+        catch (JsonException)
         {
         }
 
         await EnsureSuccessAsync(response, ct);
-        throw new InvalidDataException("授权服务器返回的数据无效。");
+        throw new HttpRequestException("授权服务器返回的数据无效。");
     }
 
+    /// <summary>非 2xx 或无法读取的正文（如 HTML、null）都抛出调用方处理的 HttpRequestException。</summary>
     private static async Task<T> ReadAsync<T>(HttpResponseMessage response, CancellationToken ct)
         where T : class
     {
         await EnsureSuccessAsync(response, ct);
-        return await response.Content.ReadFromJsonAsync<T>(JsonOptions, ct)
-            ?? throw new InvalidDataException("授权服务器返回的数据无效。");
+        return await ReadResultAsync<T>(response, ct);
     }
 
     /// <summary>非 2xx 时抛出 HttpRequestException，消息取服务器正文的 message，没有则为状态码。</summary>

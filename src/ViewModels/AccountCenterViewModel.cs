@@ -1210,15 +1210,17 @@ namespace evvoVel.ViewModels
                 {
                     SupportTickets.Add(ticket);
                 }
-
-                if (SelectedSupportTicket is not null)
-                {
-                    await LoadSupportTicketAsync(SelectedSupportTicket.TicketId);
-                }
             }
             finally
             {
                 IsTicketBusy = false;
+            }
+
+            // The selected ticket is reloaded after finally has cleared IsTicketBusy, since
+            // LoadSupportTicketAsync returns at once while the busy flag is set.
+            if (SelectedSupportTicket is not null)
+            {
+                await LoadSupportTicketAsync(SelectedSupportTicket.TicketId);
             }
         }
 
@@ -1350,6 +1352,7 @@ namespace evvoVel.ViewModels
                 return;
             }
 
+            var replied = false;
             IsTicketBusy = true;
             try
             {
@@ -1364,11 +1367,16 @@ namespace evvoVel.ViewModels
                 SelectedSupportTicket = ticket;
                 TicketReply = string.Empty;
                 StatusMessage = "回复已提交。";
-                await LoadSupportTicketsAsync();
+                replied = true;
             }
             finally
             {
                 IsTicketBusy = false;
+            }
+
+            if (replied)
+            {
+                await LoadSupportTicketsAsync();
             }
         }
 
@@ -1379,19 +1387,25 @@ namespace evvoVel.ViewModels
                 return;
             }
 
+            var ticketId = SelectedSupportTicket.TicketId;
+            var closed = false;
             IsTicketBusy = true;
             try
             {
-                var closed = await _accountService.CloseSupportTicketAsync(_serverUrlProvider(), _session!, SelectedSupportTicket.TicketId);
+                closed = await _accountService.CloseSupportTicketAsync(_serverUrlProvider(), _session!, ticketId);
                 if (closed)
                 {
-                    await LoadSupportTicketAsync(SelectedSupportTicket.TicketId);
                     StatusMessage = "工单已关闭。";
                 }
             }
             finally
             {
                 IsTicketBusy = false;
+            }
+
+            if (closed)
+            {
+                await LoadSupportTicketAsync(ticketId);
             }
         }
 
@@ -1461,23 +1475,30 @@ namespace evvoVel.ViewModels
                 return;
             }
 
+            var ticketId = SelectedSupportTicket.TicketId;
+            var uploaded = false;
             IsTicketBusy = true;
             try
             {
                 var attachment = await _accountService.UploadSupportTicketAttachmentAsync(
-                    _serverUrlProvider(), _session!, SelectedSupportTicket.TicketId, dialog.FileName);
+                    _serverUrlProvider(), _session!, ticketId, dialog.FileName);
                 if (attachment is null)
                 {
                     StatusMessage = "附件上传失败：仅支持 10 MB 以内的图片、日志或压缩包。";
                     return;
                 }
 
-                await LoadSupportTicketAsync(SelectedSupportTicket.TicketId);
                 StatusMessage = "附件已上传。";
+                uploaded = true;
             }
             finally
             {
                 IsTicketBusy = false;
+            }
+
+            if (uploaded)
+            {
+                await LoadSupportTicketAsync(ticketId);
             }
         }
 

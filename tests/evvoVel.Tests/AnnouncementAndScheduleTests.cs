@@ -36,6 +36,19 @@ public sealed class AnnouncementAndScheduleTests : IDisposable
     }
 
     [Fact]
+    public async Task A_server_address_without_a_scheme_is_a_failed_refresh_that_keeps_the_cache()
+    {
+        using var server = new LoopbackServer(_ => (200, JsonSerializer.Serialize(new { id = "a1", title = "公告", enabled = true, audience = "all" })));
+        var service = new ClientAnnouncementService(Path.Combine(_dir, "announcement.json"));
+        await service.RefreshAsync(server.BaseUrl, null, null);
+
+        var result = await service.RefreshAsync(server.BaseUrl.Replace("http://127.0.0.1", "localhost"), null, null);
+
+        Assert.Equal((false, null), (result.RequestSucceeded, result.Announcement));
+        Assert.Equal("a1", service.LoadCached(null)?.Id);
+    }
+
+    [Fact]
     public async Task An_announcement_is_shown_only_while_enabled_published_unexpired_and_to_its_audience()
     {
         var now = DateTimeOffset.Now;

@@ -282,6 +282,17 @@ public sealed class LicenceTests : IDisposable
         Assert.Equal((11L, (long?)11L), (reports[^1].DownloadedBytes, reports[^1].TotalBytes));
     }
 
+    [Fact]
+    public async Task A_cloud_catalogue_that_is_not_json_is_a_failed_request()
+    {
+        var body = "<html>maintenance</html>";
+        using var server = new LoopbackServer(_ => (200, body));
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => new LicenseApiClient().GetCloudScenesAsync(server.BaseUrl, "3.0.0.23"));
+        body = "null";
+        await Assert.ThrowsAsync<HttpRequestException>(() => new LicenseApiClient().GetCloudScenesAsync(server.BaseUrl, "3.0.0.23"));
+    }
+
     private static string NewFolder() => Directory.CreateDirectory(Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "licence-tests", Guid.NewGuid().ToString("N"))).FullName;
 
