@@ -181,11 +181,7 @@ public sealed class ProtectedDirectoryFileSystem : IDokanOperations
                 : null;
     }
 
-    private static bool IsAllowedProcess(IDokanFileInfo info)
-    {
-        var processId = info.ProcessId;
-        return processId == Environment.ProcessId || CalnerelProcessAccessPolicy.IsTrusted(processId);
-    }
+    private static bool IsAllowedProcess(IDokanFileInfo info) => CalnerelProcessAccessPolicy.IsTrusted(info.ProcessId);
 
     private static FileInformation ToDirectoryInformation(string name) => new()
     {

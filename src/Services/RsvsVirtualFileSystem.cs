@@ -298,14 +298,10 @@ public sealed class RsvsVirtualFileSystem : IDokanOperations, IDisposable
     }
 
     /// <summary>
-    /// This process itself is admitted too: the workspace manager probes config.xml through the
+    /// The policy admits this process too: the workspace manager probes config.xml through the
     /// drive to know that a mount is ready.
     /// </summary>
-    private static bool IsAllowedProcess(IDokanFileInfo info)
-    {
-        var processId = info.ProcessId;
-        return processId == Environment.ProcessId || CalnerelProcessAccessPolicy.IsTrusted(processId);
-    }
+    private static bool IsAllowedProcess(IDokanFileInfo info) => CalnerelProcessAccessPolicy.IsTrusted(info.ProcessId);
 
     private static bool MayOpen(Node node, IDokanFileInfo info) =>
         !IsConfig(node.Name) || node.Entry!.ImportAccess || info.ProcessId == Environment.ProcessId;

@@ -47,9 +47,9 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             await _calnerelOperationGate.WaitAsync().ConfigureAwait(true);
             acquiredOperationGate = true;
 
+            // The helper has closed the importing toast when it gives false.
             if (!await EnsureCalneRelRunningForImportAsync(item, logPrefix).ConfigureAwait(true))
             {
-                ImportStatusRequested?.Invoke(new ImportStatusNotification(ImportStatusKind.Close, item.Name, ""));
                 return;
             }
 

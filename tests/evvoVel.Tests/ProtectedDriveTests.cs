@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
@@ -146,13 +145,7 @@ public sealed class ProtectedDriveTests : IDisposable
     public void The_program_itself_reads_a_mounted_container_while_other_processes_are_refused()
     {
         var path = Path.Combine(_root, "sport.oblevik");
-        using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
-        {
-            using (var writer = new StreamWriter(zip.CreateEntry("manifest.json").Open()))
-                writer.Write("{\"CategoryName\":\"Sport\"}");
-            using (var writer = new StreamWriter(zip.CreateEntry("Arena/config.xml").Open()))
-                writer.Write("<scene />");
-        }
+        SceneLibraryTests.WriteContainer(path, new { CategoryName = "Sport" }, "Arena/config.xml");
         using var mount = new OblevikFileSystem(new OblevikContainerService().Open(path));
         var config = @"\Arena\config.xml";
         var buffer = new byte[32];
@@ -162,7 +155,7 @@ public sealed class ProtectedDriveTests : IDisposable
         var self = new Caller(Environment.ProcessId);
         Assert.Equal(DokanResult.Success, mount.CreateFile(config, FileAccess.GenericRead, FileShare.Read, FileMode.Open, FileOptions.None, FileAttributes.Normal, self));
         Assert.Equal(DokanResult.Success, mount.ReadFile(config, buffer, out var read, 0, self));
-        Assert.Equal("<scene />", Encoding.UTF8.GetString(buffer, 0, read));
+        Assert.Equal("data:Arena/config.xml", Encoding.UTF8.GetString(buffer, 0, read));
     }
 
     private async Task<string> Pack(string name)

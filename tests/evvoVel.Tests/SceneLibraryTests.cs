@@ -200,7 +200,7 @@ public sealed class SceneLibraryTests : IDisposable
 
     private static RsvsPackageService Packages(string keyPath) => new(RsvsKeyProvider.FromPortableKey(keyPath));
 
-    private static void WriteContainer(string path, object manifest, params string[] entries)
+    internal static void WriteContainer(string path, object manifest, params string[] entries)
     {
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
         using (var stream = zip.CreateEntry("manifest.json").Open())
