@@ -20,6 +20,7 @@ public class App : System.Windows.Application
     private static EventWaitHandle? _singleInstanceActivationStopEvent;
     private static Task? _singleInstanceActivationTask;
     private static bool _preserveSecureMountHostOnExit;
+    private static bool _exitingAsDuplicateInstance;
     private bool _contentLoaded;
 
     public static void PreserveSecureMountHostOnExit()
@@ -55,6 +56,7 @@ public class App : System.Windows.Application
             }
             if (!TryAcquireSingleInstance(TimeSpan.FromSeconds(6)))
             {
+                _exitingAsDuplicateInstance = true;
                 Shutdown();
                 return;
             }
@@ -89,7 +91,7 @@ public class App : System.Windows.Application
         {
             try { SecureMountHostService.EnsureStandbyHost(); } catch { }
         }
-        else
+        else if (!_exitingAsDuplicateInstance)
         {
             try { SecureMountHostService.RequestStopAndWait(TimeSpan.FromMilliseconds(250)); } catch { }
             try { SecureMountHostService.UnregisterAutoStart(); } catch { }
