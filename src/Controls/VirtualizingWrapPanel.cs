@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -198,6 +199,24 @@ namespace evvoVel.Controls
                 }
                 child.Measure(constraint);
             }
+        }
+
+        protected override void OnItemsChanged(object sender, ItemsChangedEventArgs args)
+        {
+            // Containers of removed, replaced or moved items leave the children with the generator.
+            switch (args.Action)
+            {
+                case NotifyCollectionChangedAction.Remove:
+                case NotifyCollectionChangedAction.Replace:
+                    if (args.ItemUICount > 0)
+                        RemoveInternalChildRange(args.Position.Index, args.ItemUICount);
+                    break;
+                case NotifyCollectionChangedAction.Move:
+                    if (args.ItemUICount > 0)
+                        RemoveInternalChildRange(args.OldPosition.Index, args.ItemUICount);
+                    break;
+            }
+            base.OnItemsChanged(sender, args);
         }
 
         private void CleanupItems(int firstItemIndex, int lastItemIndex)
