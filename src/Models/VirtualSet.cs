@@ -54,12 +54,14 @@ public class VirtualSet : ViewModelBase
         get => _isCloudSceneDownloaded;
         set
         {
-            // Both status text and pending flag read this flag, so they are re-raised only when it
-            // actually changes.
+            // Status text, pending flag and download labels read this flag, so they are re-raised
+            // only when it actually changes.
             if (SetProperty(ref _isCloudSceneDownloaded, value))
             {
                 OnPropertyChanged(nameof(CloudSceneStatusText));
                 OnPropertyChanged(nameof(IsCloudScenePendingDownload));
+                OnPropertyChanged(nameof(CloudSceneDownloadButtonText));
+                OnPropertyChanged(nameof(CloudSceneDownloadStatusText));
             }
         }
     }
