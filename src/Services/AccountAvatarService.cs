@@ -43,6 +43,7 @@ namespace evvoVel.Services
             "account-avatars.json");
 
         private readonly Dictionary<string, AvatarProfileRecord> _profiles;
+        private static bool _profileFileUnreadable;
 
         public AccountAvatarService()
         {
@@ -342,6 +343,7 @@ namespace evvoVel.Services
 
         private static Dictionary<string, AvatarProfileRecord> LoadProfiles()
         {
+            _profileFileUnreadable = false;
             try
             {
                 if (!File.Exists(ProfilePath))
@@ -360,12 +362,19 @@ namespace evvoVel.Services
             }
             catch
             {
+                // The existing file is left untouched so stored choices survive; changes stay in memory.
+                _profileFileUnreadable = true;
                 return new Dictionary<string, AvatarProfileRecord>(StringComparer.OrdinalIgnoreCase);
             }
         }
 
         private void SaveProfiles()
         {
+            if (_profileFileUnreadable)
+            {
+                return;
+            }
+
             Directory.CreateDirectory(DataDirectory);
             var json = JsonSerializer.Serialize(
                 _profiles.Values.OrderBy(record => record.AccountId).ToList(),
