@@ -77,8 +77,12 @@ public sealed class CalneRelVirtualSetJunctionService : IDisposable
         }
 
         // The junction name is the set name as given. A name that contains separators or ".."
-        // would move the target outside VirtualSetsRoot.
+        // or is rooted would move the target outside VirtualSetsRoot, so it is rejected.
         var junctionPath = Path.Combine(VirtualSetsRoot, virtualSet.Name);
+        if (Path.GetDirectoryName(Path.GetFullPath(junctionPath)) is not { } junctionParent || !PathsEqual(junctionParent, VirtualSetsRoot))
+        {
+            return JunctionOperationResult.Fail(CalneRelImportStatus.JunctionFailed, $"虚拟集名称无效：{virtualSet.Name}");
+        }
         var sourcePath = Path.GetFullPath(virtualSet.FolderPath);
 
         // The previously tracked junction is removed before a new one is linked, so only one set
