@@ -76,6 +76,14 @@ namespace evvoVel.Services
             {
                 _cachedRoots = null;
                 _cacheExpiresAtUtc = DateTime.MinValue;
+
+                try
+                {
+                    File.Delete(CacheFilePath);
+                }
+                catch
+                {
+                }
             }
         }
 
