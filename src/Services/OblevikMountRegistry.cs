@@ -13,6 +13,7 @@ public sealed class OblevikMountRegistry : IDisposable
 
     private readonly object _sync = new();
     private readonly Dictionary<string, OblevikMountService> _mounts = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _suspended = new(StringComparer.OrdinalIgnoreCase);
     private readonly string _manifestPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "evvoVel", "oblevik-mounts.json");
     private bool _persistenceEnabled;
@@ -73,6 +74,7 @@ public sealed class OblevikMountRegistry : IDisposable
             }
 
             // Rewriting after restore drops entries whose package was missing or failed to mount.
+            _suspended.Clear();
             SaveManifestLocked();
         }
     }
@@ -111,6 +113,7 @@ public sealed class OblevikMountRegistry : IDisposable
             if (_persistenceEnabled)
                 SaveManifestLocked();
             mounts = _mounts.Values.ToList();
+            _suspended.UnionWith(_mounts.Keys);
             _mounts.Clear();
         }
 
@@ -152,6 +155,7 @@ public sealed class OblevikMountRegistry : IDisposable
             catch { /* A mount may already be gone after an operating-system shutdown. */ }
         }
         _mounts.Clear();
+        _suspended.Clear();
     }
 
     private void SaveManifestLocked()
@@ -161,9 +165,9 @@ public sealed class OblevikMountRegistry : IDisposable
             var directory = Path.GetDirectoryName(_manifestPath);
             if (!string.IsNullOrWhiteSpace(directory))
                 Directory.CreateDirectory(directory);
-            // Only the keys are stored, so the manifest lists package paths and never mount points
-            // or keys.
-            File.WriteAllText(_manifestPath, JsonSerializer.Serialize(_mounts.Keys.ToList()));
+            // Only package paths of mounted and suspended packages are stored, so the manifest never
+            // lists mount points or keys.
+            File.WriteAllText(_manifestPath, JsonSerializer.Serialize(_mounts.Keys.Union(_suspended, StringComparer.OrdinalIgnoreCase).ToList()));
         }
         catch
         {
