@@ -119,7 +119,13 @@ public sealed class ProtectedDirectoryFileSystem : IDokanOperations
         catch (DirectoryNotFoundException) { return DokanResult.PathNotFound; }
     }
 
-    public NtStatus FindFilesWithPattern(string fileName, string searchPattern, out IList<FileInformation> files, IDokanFileInfo info) => FindFiles(fileName, out files, info);
+    public NtStatus FindFilesWithPattern(string fileName, string searchPattern, out IList<FileInformation> files, IDokanFileInfo info)
+    {
+        var status = FindFiles(fileName, out files, info);
+        if (status == DokanResult.Success && !string.IsNullOrEmpty(searchPattern))
+            files = files.Where(entry => DokanHelper.DokanIsNameInExpression(searchPattern, entry.FileName, true)).ToList();
+        return status;
+    }
 
     public NtStatus GetDiskFreeSpace(out long freeBytesAvailable, out long totalNumberOfBytes, out long totalNumberOfFreeBytes, IDokanFileInfo info)
     {

@@ -158,6 +158,18 @@ public sealed class ProtectedDriveTests : IDisposable
         Assert.Equal("data:Arena/config.xml", Encoding.UTF8.GetString(buffer, 0, read));
     }
 
+    [Fact]
+    public void A_protected_directory_lists_only_the_names_that_match_the_pattern()
+    {
+        var source = Directory.CreateDirectory(Path.Combine(_root, "protected")).FullName;
+        File.WriteAllText(Path.Combine(source, "config.xml"), "<scene />");
+        File.WriteAllBytes(Path.Combine(source, "bg.png"), [1]);
+        var directory = new ProtectedDirectoryFileSystem(source);
+
+        Assert.Equal(DokanResult.Success, directory.FindFilesWithPattern(@"\", "*.xml", out var files, new Caller(Environment.ProcessId)));
+        Assert.Equal(new[] { "config.xml" }, files.Select(file => file.FileName));
+    }
+
     private async Task<string> Pack(string name)
     {
         var folder = Path.Combine(_root, "source", name);
