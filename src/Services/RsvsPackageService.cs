@@ -355,10 +355,14 @@ public sealed class RsvsPackageService : IRsvsPackageService
                 }
 
                 await using var input = entry.Open();
+                if (File.Exists(targetPath))
+                {
+                    File.SetAttributes(targetPath, FileAttributes.Normal);
+                }
                 await using var output = File.Create(targetPath);
                 await input.CopyToAsync(output, cancellationToken).ConfigureAwait(false);
-                // Extracted files are marked hidden and read-only. Overwriting them on a later
-                // extraction depends on how File.Create treats read-only targets.
+                // Extracted files are marked hidden and read-only. An earlier copy has its
+                // attributes reset before File.Create, so a later extraction can overwrite it.
                 File.SetAttributes(targetPath, File.GetAttributes(targetPath) | FileAttributes.Hidden | FileAttributes.ReadOnly);
             }
 
@@ -423,6 +427,10 @@ public sealed class RsvsPackageService : IRsvsPackageService
 
                 var targetPath = GetSafeExtractionPath(destinationPath, pathMap[NormalizeEntryPath(entry.FullName)]);
                 await using var input = entry.Open();
+                if (File.Exists(targetPath))
+                {
+                    File.SetAttributes(targetPath, FileAttributes.Normal);
+                }
                 await using var output = File.Create(targetPath);
                 await input.CopyToAsync(output, cancellationToken).ConfigureAwait(false);
                 File.SetAttributes(targetPath, File.GetAttributes(targetPath) | FileAttributes.Hidden | FileAttributes.ReadOnly);
@@ -433,6 +441,10 @@ public sealed class RsvsPackageService : IRsvsPackageService
             var configText = await ReadEntryTextAsync(configEntry, cancellationToken).ConfigureAwait(false);
             var rewrittenConfigText = RewriteConfigReferences(configText, pathMap);
             var configPath = Path.Combine(destinationPath, "config.xml");
+            if (File.Exists(configPath))
+            {
+                File.SetAttributes(configPath, FileAttributes.Normal);
+            }
             await File.WriteAllTextAsync(configPath, rewrittenConfigText, Encoding.UTF8, cancellationToken)
                 .ConfigureAwait(false);
             File.SetAttributes(configPath, File.GetAttributes(configPath) | FileAttributes.Hidden | FileAttributes.ReadOnly);
@@ -597,7 +609,9 @@ public sealed class RsvsPackageService : IRsvsPackageService
     private static string GetSafeExtractionPath(string destinationPath, string entryPath)
     {
         var destinationRoot = Path.GetFullPath(destinationPath);
-        var normalizedRoot = destinationRoot + Path.DirectorySeparatorChar;
+        var normalizedRoot = Path.EndsInDirectorySeparator(destinationRoot)
+            ? destinationRoot
+            : destinationRoot + Path.DirectorySeparatorChar;
         // The full path resolves any ".." segments, and the check requires the root plus a
         // separator so that a sibling such as "dest2" is not taken as lying inside "dest".
         var targetPath = Path.GetFullPath(Path.Combine(destinationPath, entryPath.Replace('/', Path.DirectorySeparatorChar)));

@@ -44,7 +44,8 @@ public sealed class ProtectedDriveTests : IDisposable
     public async Task A_trusted_reader_sees_each_package_in_its_secure_layout_and_reads_its_bytes()
     {
         var package = await Pack("Desk");
-        var expected = Path.Combine(_root, "expected");
+        // A destination given with a trailing separator is taken as the same folder.
+        var expected = Path.Combine(_root, "expected") + Path.DirectorySeparatorChar;
         await _packages.SecureExtractToDirectoryAsync(package, expected);
         using var drive = new RsvsVirtualFileSystem(package, Workspace, deferPackageLoad: true, _ => { }, _packages);
         drive.AddPackage(await Pack("Studio"), @"RSCache\FEDCBA9876543210", deferPackageLoad: false);
