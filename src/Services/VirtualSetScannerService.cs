@@ -254,10 +254,17 @@ public class VirtualSetScannerService : IVirtualSetScannerService
         {
             cancellationToken.ThrowIfCancellationRequested();
             var categoryPath = Path.Combine(libraryPath, category);
-            ScanSceneContainer(categoryPath, category, results, cancellationToken, loadFolderResolution);
-            // Containers inside a category folder take the folder name as their category.
-            // Containers at the root fall back to their manifest's category name.
-            ScanOblevikContainers(categoryPath, results, cancellationToken, SearchOption.TopDirectoryOnly, category);
+            try
+            {
+                ScanSceneContainer(categoryPath, category, results, cancellationToken, loadFolderResolution);
+                // Containers inside a category folder take the folder name as their category.
+                // Containers at the root fall back to their manifest's category name.
+                ScanOblevikContainers(categoryPath, results, cancellationToken, SearchOption.TopDirectoryOnly, category);
+            }
+            catch (UnauthorizedAccessException)
+            {
+                // An unreadable category folder is skipped so the other categories are still scanned.
+            }
         }
 
         // Results are sorted by name ignoring case. The list is always built fully before sorting,
