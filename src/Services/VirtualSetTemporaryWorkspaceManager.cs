@@ -671,25 +671,34 @@ namespace evvoVel.Services
                 return;
             }
 
-            lock (_sessionSync)
+            await _restoreGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+            try
             {
-                // The entry is removed only if its timestamp still matches the one read above. A
-                // session re-created or touched since then stays registered.
-                if (_sessionsByPackage.TryGetValue(packagePath, out var endedSession)
-                    && endedSession.CreatedAtUtc == session.CreatedAtUtc)
+                lock (_sessionSync)
                 {
-                    _sessionsByPackage.Remove(packagePath);
+                    // The entry is removed only if its timestamp still matches the one read above. A
+                    // session re-created or touched since then stays registered.
+                    if (_sessionsByPackage.TryGetValue(packagePath, out var endedSession)
+                        && endedSession.CreatedAtUtc == session.CreatedAtUtc)
+                    {
+                        _sessionsByPackage.Remove(packagePath);
+                    }
                 }
+
+                RemoveSharedWorkspace(session);
+                // The shared mount is disposed only after its last session is removed, because all
+                // sessions live on one drive.
+                DisposeSharedMountIfUnused();
+                SaveManifest();
+                // Deleting the folder runs in the background and is tracked, so shutdown can wait for
+                // it.
+                QueueDirectoryCleanup(session.RealSessionRoot);
+            }
+            finally
+            {
+                _restoreGate.Release();
             }
 
-            RemoveSharedWorkspace(session);
-            // The shared mount is disposed only after its last session is removed, because all
-            // sessions live on one drive.
-            DisposeSharedMountIfUnused();
-            SaveManifest();
-            // Deleting the folder runs in the background and is tracked, so shutdown can wait for
-            // it.
-            QueueDirectoryCleanup(session.RealSessionRoot);
             await Task.CompletedTask;
         }
 
