@@ -91,12 +91,11 @@ public partial class MainViewModel : ViewModelBase, IDisposable
                 }
             }
 
-            // Scenes are matched on the folder name recorded before this rename, and their
+            // Scenes are matched on the folder name in use before this rename, and their
             // category fields follow the new name.
-            var previousFolderName = item.LibraryFolderName;
             item.LibraryFolderName = requestedTitle;
             foreach (var scene in _allVirtualSets.Where(scene =>
-                         string.Equals(scene.LibraryCategory, previousFolderName, StringComparison.OrdinalIgnoreCase)))
+                         string.Equals(scene.LibraryCategory, folderName, StringComparison.OrdinalIgnoreCase)))
             {
                 scene.LibraryCategory = requestedTitle;
                 scene.Category = requestedTitle;
