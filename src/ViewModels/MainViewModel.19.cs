@@ -619,8 +619,14 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     private void ResetClientLibraryPath()
     {
         var templatePath = GetBundledTemplateLibraryPath();
-        Directory.CreateDirectory(templatePath);
-        Directory.CreateDirectory(Path.Combine(templatePath, "我的场景"));
+        try
+        {
+            Directory.CreateDirectory(templatePath);
+            Directory.CreateDirectory(Path.Combine(templatePath, "我的场景"));
+        }
+        catch
+        {
+        }
 
         LibraryPaths.Clear();
         LibraryPaths.Add(templatePath);
