@@ -336,8 +336,15 @@ public partial class PreviewImageWindow : Window
         if (bytes.Length == 0)
             return null;
 
-        using var stream = new MemoryStream(bytes, writable: false);
-        return LoadImage(stream, bytes.Length > LargePreviewThresholdBytes);
+        try
+        {
+            using var stream = new MemoryStream(bytes, writable: false);
+            return LoadImage(stream, bytes.Length > LargePreviewThresholdBytes);
+        }
+        catch
+        {
+            return null;
+        }
     }
 
     // 统一解码图片流，并冻结BitmapImage方便在跨线程读取后复用。
