@@ -78,7 +78,7 @@ namespace evvoVel.Controls
         // Layout
         // ----------------------------------------------------------------
 
-        // [UMPR-014] ItemWidth/ItemHeight assumes all items have the same
+        // ItemWidth/ItemHeight assumes all items have the same
         // fixed size; this panel does not support variable item sizes.
         private int _itemsPerRow = 1;
 

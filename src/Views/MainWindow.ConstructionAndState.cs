@@ -16,7 +16,7 @@ namespace evvoVel.Views;
 /// <summary>
 /// The window's own part: construction, state, timers, start-up work and the Win32 calls the other
 /// parts use. Layout and controls are in MainWindow.xaml; the handlers are in MainWindow.xaml.cs
-/// and MainWindow.2–6.
+/// and the other MainWindow.*.cs parts.
 /// </summary>
 public partial class MainWindow : Window
 {
