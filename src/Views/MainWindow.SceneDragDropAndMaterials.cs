@@ -25,7 +25,7 @@ using evvoVel.Services;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
-using ClipboardDataFormats = System.Windows.DataFormats;
+using DataFormats = System.Windows.DataFormats;
 namespace evvoVel.Views
 {
     public partial class MainWindow : Window

@@ -1,13 +1,13 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows;
-using SystemWindowsFormsToolStripItemRenderEventArgs = System.Windows.Forms.ToolStripItemRenderEventArgs;
-using SystemWindowsFormsToolStripItemImageRenderEventArgs = System.Windows.Forms.ToolStripItemImageRenderEventArgs;
-using SystemWindowsFormsToolStripItemTextRenderEventArgs = System.Windows.Forms.ToolStripItemTextRenderEventArgs;
-using SystemWindowsFormsToolStripSeparatorRenderEventArgs = System.Windows.Forms.ToolStripSeparatorRenderEventArgs;
-using SystemWindowsFormsToolStripRenderer = System.Windows.Forms.ToolStripRenderer;
-using SystemWindowsFormsToolStripRenderEventArgs = System.Windows.Forms.ToolStripRenderEventArgs;
-using SystemWindowsFormsTextFormatFlags = System.Windows.Forms.TextFormatFlags;
+using ToolStripItemRenderEventArgs = System.Windows.Forms.ToolStripItemRenderEventArgs;
+using ToolStripItemImageRenderEventArgs = System.Windows.Forms.ToolStripItemImageRenderEventArgs;
+using ToolStripItemTextRenderEventArgs = System.Windows.Forms.ToolStripItemTextRenderEventArgs;
+using ToolStripSeparatorRenderEventArgs = System.Windows.Forms.ToolStripSeparatorRenderEventArgs;
+using ToolStripRenderer = System.Windows.Forms.ToolStripRenderer;
+using ToolStripRenderEventArgs = System.Windows.Forms.ToolStripRenderEventArgs;
+using TextFormatFlags = System.Windows.Forms.TextFormatFlags;
 
 namespace evvoVel.Views;
 
@@ -19,7 +19,7 @@ public partial class MainWindow : Window
     /// Replaces the default tool strip drawing so the tray menu uses the palette colours, rounded
     /// outlines and fixed image and text columns.
     /// </summary>
-    private sealed class TrayMenuRenderer : SystemWindowsFormsToolStripRenderer
+    private sealed class TrayMenuRenderer : ToolStripRenderer
     {
         private readonly TrayMenuPalette _palette;
 
@@ -28,13 +28,13 @@ public partial class MainWindow : Window
             _palette = palette;
         }
 
-        protected override void OnRenderToolStripBackground(SystemWindowsFormsToolStripRenderEventArgs eventArgs)
+        protected override void OnRenderToolStripBackground(ToolStripRenderEventArgs eventArgs)
         {
             using var background = new SolidBrush(_palette.Background);
             eventArgs.Graphics.FillRectangle(background, eventArgs.AffectedBounds);
         }
 
-        protected override void OnRenderToolStripBorder(SystemWindowsFormsToolStripRenderEventArgs eventArgs)
+        protected override void OnRenderToolStripBorder(ToolStripRenderEventArgs eventArgs)
         {
             // Smoothing is switched on only for the outline and then restored, because later item
             // drawing uses the same Graphics.
@@ -50,7 +50,7 @@ public partial class MainWindow : Window
             eventArgs.Graphics.SmoothingMode = previousSmoothingMode;
         }
 
-        protected override void OnRenderMenuItemBackground(SystemWindowsFormsToolStripItemRenderEventArgs eventArgs)
+        protected override void OnRenderMenuItemBackground(ToolStripItemRenderEventArgs eventArgs)
         {
             // Unselected items keep the strip background; only the hovered item gets the rounded
             // fill.
@@ -74,7 +74,7 @@ public partial class MainWindow : Window
             eventArgs.Graphics.SmoothingMode = previousSmoothingMode;
         }
 
-        protected override void OnRenderItemImage(SystemWindowsFormsToolStripItemImageRenderEventArgs eventArgs)
+        protected override void OnRenderItemImage(ToolStripItemImageRenderEventArgs eventArgs)
         {
             if (eventArgs.Image is null)
             {
@@ -88,7 +88,7 @@ public partial class MainWindow : Window
             eventArgs.Graphics.DrawImageUnscaled(eventArgs.Image, x, y);
         }
 
-        protected override void OnRenderItemText(SystemWindowsFormsToolStripItemTextRenderEventArgs eventArgs)
+        protected override void OnRenderItemText(ToolStripItemTextRenderEventArgs eventArgs)
         {
             // An item's own ForeColor takes precedence; the palette text colour is used only when
             // none is set.
@@ -106,13 +106,13 @@ public partial class MainWindow : Window
                 eventArgs.TextFont,
                 textBounds,
                 color,
-                SystemWindowsFormsTextFormatFlags.Left
-                    | SystemWindowsFormsTextFormatFlags.VerticalCenter
-                    | SystemWindowsFormsTextFormatFlags.SingleLine
-                    | SystemWindowsFormsTextFormatFlags.NoPrefix);
+                TextFormatFlags.Left
+                    | TextFormatFlags.VerticalCenter
+                    | TextFormatFlags.SingleLine
+                    | TextFormatFlags.NoPrefix);
         }
 
-        protected override void OnRenderSeparator(SystemWindowsFormsToolStripSeparatorRenderEventArgs eventArgs)
+        protected override void OnRenderSeparator(ToolStripSeparatorRenderEventArgs eventArgs)
         {
             var y = eventArgs.Item.Height / 2;
             using var separator = new System.Drawing.Pen(_palette.Separator, 1f);

@@ -26,7 +26,7 @@ using evvoVel.Helpers;
 using evvoVel.Models;
 using evvoVel.ViewModels;
 using Point = System.Windows.Point;
-using AppFileAccess = DokanNet.FileAccess;
+using FileAccess = DokanNet.FileAccess;
 
 namespace evvoVel.Views;
 
