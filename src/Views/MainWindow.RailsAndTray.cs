@@ -175,7 +175,7 @@ public partial class MainWindow : Window
         {
             From = new GridLength(currentWidth, GridUnitType.Pixel),
             To = targetLength,
-            Duration = TimeSpan.FromMilliseconds(LeftRailWidth),
+            Duration = TimeSpan.FromMilliseconds(240),
             EasingFunction = new System.Windows.Media.Animation.QuadraticEase
             {
                 EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut
@@ -358,12 +358,12 @@ public partial class MainWindow : Window
             return;
         }
 
-        var p=MainWindow.TrayMenuPalette.Create(_viewModel.DarkTheme);
-        var open=CreateTrayMenuItem("显示主界面", p.Text, CreateTrayMenuIcon(MainWindow.TrayMenuIconKind.Home, p.Text));
+        var palette=MainWindow.TrayMenuPalette.Create(_viewModel.DarkTheme);
+        var open=CreateTrayMenuItem("显示主界面", palette.Text, CreateTrayMenuIcon(MainWindow.TrayMenuIconKind.Home, palette.Text));
         // Send is the highest dispatcher priority, so the restore runs ahead of queued work.
         open.Click+=(_,_)=>Dispatcher.BeginInvoke(RestoreFromTray,System.Windows.Threading.DispatcherPriority.Send);
-        var exit=CreateTrayMenuItem("退出", p.Text, CreateTrayMenuIcon(MainWindow.TrayMenuIconKind.Power, p.Text));exit.Click+=(_,_)=>Dispatcher.BeginInvoke(ExitFromTray);
-        _trayMenu=new System.Windows.Forms.ContextMenuStrip{AutoSize=true,BackColor=p.Background,ForeColor=p.Text,Font=new System.Drawing.Font("Microsoft YaHei UI",10.5F,System.Drawing.FontStyle.Regular),MinimumSize=new System.Drawing.Size(180,0),Padding=new System.Windows.Forms.Padding(5),ShowCheckMargin=false,ShowImageMargin=true,ImageScalingSize=new System.Drawing.Size(18,18),DropShadowEnabled=true,Renderer=new TrayMenuRenderer(p)};_trayMenu.Items.Add(open);_trayMenu.Items.Add(exit);
+        var exit=CreateTrayMenuItem("退出", palette.Text, CreateTrayMenuIcon(MainWindow.TrayMenuIconKind.Power, palette.Text));exit.Click+=(_,_)=>Dispatcher.BeginInvoke(ExitFromTray);
+        _trayMenu=new System.Windows.Forms.ContextMenuStrip{AutoSize=true,BackColor=palette.Background,ForeColor=palette.Text,Font=new System.Drawing.Font("Microsoft YaHei UI",10.5F,System.Drawing.FontStyle.Regular),MinimumSize=new System.Drawing.Size(180,0),Padding=new System.Windows.Forms.Padding(5),ShowCheckMargin=false,ShowImageMargin=true,ImageScalingSize=new System.Drawing.Size(18,18),DropShadowEnabled=true,Renderer=new TrayMenuRenderer(palette)};_trayMenu.Items.Add(open);_trayMenu.Items.Add(exit);
         // DPI sizes are applied on open, when DeviceDpi is known. The region is rebuilt on every
         // resize so the rounded clip matches the new bounds.
         _trayMenu.Opened+=(_,_)=>{ApplyTrayMenuDpiLayout(_trayMenu);ApplyTrayMenuRegion(_trayMenu);};_trayMenu.SizeChanged+=(_,_)=>ApplyTrayMenuRegion(_trayMenu);
