@@ -543,9 +543,8 @@ namespace evvoVel.ViewModels
 			BeginManagedLibraryMutation();
 			try
 			{
-				string[] fileNames = openFileDialog.FileNames;
 				// Paths selected twice, differing only in case, are imported once.
-				foreach (string sourcePath in fileNames.Distinct(StringComparer.OrdinalIgnoreCase))
+				foreach (string sourcePath in openFileDialog.FileNames.Distinct(StringComparer.OrdinalIgnoreCase))
 				{
 					try
 					{
@@ -568,8 +567,8 @@ namespace evvoVel.ViewModels
 			{
 				EndManagedLibraryMutation();
 			}
-			string arg = ((activatedKeys <= 0) ? string.Empty : $" / 已激活密钥 {activatedKeys}");
-			AppendLog("INFO", $"场景库导入完成：成功 {imported} / 跳过 {skipped} / 失败 {failed}{arg}");
+			string activatedKeysSuffix = ((activatedKeys <= 0) ? string.Empty : $" / 已激活密钥 {activatedKeys}");
+			AppendLog("INFO", $"场景库导入完成：成功 {imported} / 跳过 {skipped} / 失败 {failed}{activatedKeysSuffix}");
 			// A rescan runs only if something was imported or a key was activated. All-skipped or
 			// all-failed runs leave the list as it is.
 			if (imported > 0 || activatedKeys > 0)
@@ -642,7 +641,7 @@ namespace evvoVel.ViewModels
 					AppendLog("WARN", "场景库中没有找到 .rsvs 场景包：" + Path.GetFileName(sourcePath));
 					return result;
 				}
-				string text = packageLibraryPath ?? libraryPath;
+				string destinationLibraryPath = packageLibraryPath ?? libraryPath;
 				foreach (ZipArchiveEntry packageEntry in rsvsEntries)
 				{
 					// Each entry is extracted to a GUID-named temp file, so entries with the same
@@ -654,7 +653,7 @@ namespace evvoVel.ViewModels
 						await CopyArchiveEntryToFileAsync(packageEntry, entryPath);
 						// The same-path check is off because the source is always a temp copy,
 						// never a file inside the library.
-						SceneLibraryImportResult sceneLibraryImportResult = ImportRsvsPackageToLibrary(entryPath, text, packageEntry.Name, checkSamePath: false);
+						SceneLibraryImportResult sceneLibraryImportResult = ImportRsvsPackageToLibrary(entryPath, destinationLibraryPath, packageEntry.Name, checkSamePath: false);
 						result.Imported += sceneLibraryImportResult.Imported;
 						result.Skipped += sceneLibraryImportResult.Skipped;
 						result.Failed += sceneLibraryImportResult.Failed;
@@ -689,31 +688,31 @@ namespace evvoVel.ViewModels
 		private SceneLibraryImportResult ImportRsvsPackageToLibrary(string sourcePath, string libraryPath, string fileName, bool checkSamePath)
 		{
 			SceneLibraryImportResult sceneLibraryImportResult = new SceneLibraryImportResult();
-			string text = Path.GetFileName(fileName);
-			if (string.IsNullOrWhiteSpace(text))
+			string packageFileName = Path.GetFileName(fileName);
+			if (string.IsNullOrWhiteSpace(packageFileName))
 			{
 				// A name that is empty after taking the file name falls back to "scene.rsvs".
-				text = "scene.rsvs";
+				packageFileName = "scene.rsvs";
 			}
-			string text2 = Path.Combine(libraryPath, text);
+			string destinationPath = Path.Combine(libraryPath, packageFileName);
 			// A package opened from the library folder itself is skipped rather than copied onto
 			// itself.
-			if (checkSamePath && IsSamePath(sourcePath, text2))
+			if (checkSamePath && IsSamePath(sourcePath, destinationPath))
 			{
 				sceneLibraryImportResult.Skipped++;
-				AppendLog("INFO", "场景库文件已在当前场景库中：" + text);
+				AppendLog("INFO", "场景库文件已在当前场景库中：" + packageFileName);
 				return sceneLibraryImportResult;
 			}
 			// Metadata is read before copying, so an unreadable package throws before anything
 			// lands in the library.
 			RsvsPackageMetadata rsvsPackageMetadata = _packageService.ReadMetadata(sourcePath);
-			string availablePackagePath = GetAvailablePackagePath(libraryPath, text);
+			string availablePackagePath = GetAvailablePackagePath(libraryPath, packageFileName);
 			// The copy never overwrites an existing file.
 			File.Copy(sourcePath, availablePackagePath, overwrite: false);
 			sceneLibraryImportResult.Imported++;
 			// The log prefers the package's own name and falls back to the file name without its
 			// extension.
-			string sceneName = (string.IsNullOrWhiteSpace(rsvsPackageMetadata.Name) ? Path.GetFileNameWithoutExtension(text) : rsvsPackageMetadata.Name);
+			string sceneName = (string.IsNullOrWhiteSpace(rsvsPackageMetadata.Name) ? Path.GetFileNameWithoutExtension(packageFileName) : rsvsPackageMetadata.Name);
 			AppendLog("SUCCESS", "已导入场景库：" + sceneName);
 			return sceneLibraryImportResult;
 		}
@@ -721,14 +720,14 @@ namespace evvoVel.ViewModels
 		private SceneLibraryImportResult ImportOblevikToLibrary(string sourcePath, string libraryPath)
 		{
 			SceneLibraryImportResult sceneLibraryImportResult = new SceneLibraryImportResult();
-			string text = Path.GetFileNameWithoutExtension(sourcePath);
+			string categoryName = Path.GetFileNameWithoutExtension(sourcePath);
 			// If the manifest cannot be read, the file counts as failed and is not copied.
 			try
 			{
 				using OblevikReader oblevikReader = new OblevikContainerService().Open(sourcePath);
 				if (!string.IsNullOrWhiteSpace(oblevikReader.Manifest.CategoryName))
 				{
-					text = oblevikReader.Manifest.CategoryName;
+					categoryName = oblevikReader.Manifest.CategoryName;
 				}
 			}
 			catch (Exception ex)
@@ -737,12 +736,12 @@ namespace evvoVel.ViewModels
 				AppendLog("ERROR", $"无法读取加密场景库索引：{Path.GetFileName(sourcePath)} ({BuildEncryptedPackageFailureMessage(ex)})");
 				return sceneLibraryImportResult;
 			}
-			string path = Path.Combine(libraryPath, SanitizeLibraryDirectoryName(text));
+			string path = Path.Combine(libraryPath, SanitizeLibraryDirectoryName(categoryName));
 			Directory.CreateDirectory(path);
 			string availablePackagePath = GetAvailablePackagePath(path, Path.GetFileName(sourcePath));
 			File.Copy(sourcePath, availablePackagePath, overwrite: false);
 			sceneLibraryImportResult.Imported++;
-			AppendLog("SUCCESS", "已导入加密场景分类：" + text);
+			AppendLog("SUCCESS", "已导入加密场景分类：" + categoryName);
 			return sceneLibraryImportResult;
 		}
 
@@ -750,13 +749,12 @@ namespace evvoVel.ViewModels
 		{
 			// Blank input becomes "未分类". Every invalid file-name character is replaced with "_",
 			// so "A/B" becomes "A_B".
-			string text = (string.IsNullOrWhiteSpace(value) ? "未分类" : value!.Trim());
-			char[] invalidFileNameChars = Path.GetInvalidFileNameChars();
-			foreach (char oldChar in invalidFileNameChars)
+			string directoryName = (string.IsNullOrWhiteSpace(value) ? "未分类" : value!.Trim());
+			foreach (char invalidChar in Path.GetInvalidFileNameChars())
 			{
-				text = text.Replace(oldChar, '_');
+				directoryName = directoryName.Replace(invalidChar, '_');
 			}
-			return string.IsNullOrWhiteSpace(text) ? "未分类" : text;
+			return string.IsNullOrWhiteSpace(directoryName) ? "未分类" : directoryName;
 		}
 
 		private static async Task CopyArchiveEntryToFileAsync(ZipArchiveEntry entry, string destinationPath)
