@@ -397,12 +397,12 @@ namespace evvoVel.ViewModels
                     {
                         // If the remembered material category has gone away, fall back to the
                         // "all-materials" entry and clear its text filter.
-                        var retainedAllMaterials = MaterialCategories.FirstOrDefault(item => item.Id == "all-materials");
-                        if (retainedAllMaterials != null &&
+                        var allMaterialsCategory = MaterialCategories.FirstOrDefault(item => item.Id == "all-materials");
+                        if (allMaterialsCategory != null &&
                             (_selectedMaterialCategory == null ||
                              !MaterialCategories.Contains(_selectedMaterialCategory)))
                         {
-                            SelectedMaterialCategory = retainedAllMaterials;
+                            SelectedMaterialCategory = allMaterialsCategory;
                             _selectedMaterialCategoryFilter = string.Empty;
                         }
 

@@ -487,7 +487,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         tag = NormalizeDisplayTag(tag);
         // With Control held, the current tags are kept and this tag is toggled in or out. Without
         // it, the click replaces the selection.
-        var replaceSelection = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
+        var addToSelection = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
         var refreshMainScenes = !IsLibraryView;
 
         // Tag filtering replaces the hot, favorite and category filters rather than combining with
@@ -496,7 +496,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         _showFavoriteOnly = false;
         _selectedSidebarCategoryFilter = string.Empty;
 
-        if (!replaceSelection)
+        if (!addToSelection)
         {
             // A plain click on the only selected tag clears tag filtering.
             if (SelectedSidebarTags.Count == 1 && string.Equals(SelectedSidebarTags[0], tag, StringComparison.OrdinalIgnoreCase))

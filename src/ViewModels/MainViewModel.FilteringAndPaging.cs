@@ -76,7 +76,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         var recentUseTimes = _recentRecords
             .GroupBy(record => record.Name, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.Max(record => record.UsedAt), StringComparer.OrdinalIgnoreCase);
-        var useConfiguredSceneOrder = IsAllSceneCollectionView && !_showHotOnly && !_showFavoriteOnly;
+        var useRecentUseOrder = IsAllSceneCollectionView && !_showHotOnly && !_showFavoriteOnly;
         var useNaturalLibrarySort = IsAllSceneCollectionView &&
                                     !_showHotOnly &&
                                     !_showFavoriteOnly &&
@@ -92,7 +92,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
                 ? query.OrderByDescending(set => set.IsFavorite)
                     .ThenBy(GetSceneOrderIndex)
                     .ThenBy(set => set.Name, StringComparer.OrdinalIgnoreCase)
-                : useConfiguredSceneOrder
+                : useRecentUseOrder
                     ? query.OrderByDescending(set => set.IsFavorite)
                         .ThenByDescending(set => recentUseTimes.ContainsKey(set.Name))
                         .ThenByDescending(set => recentUseTimes.TryGetValue(set.Name, out var usedAt) ? usedAt : DateTime.MinValue)
