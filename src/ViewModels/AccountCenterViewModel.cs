@@ -2108,8 +2108,7 @@ namespace evvoVel.ViewModels
                 CheckFileExists = true,
                 Multiselect = false
             };
-            var dialogResult = dialog.ShowDialog(System.Windows.Application.Current.MainWindow);
-            if (dialogResult != true)
+            if (dialog.ShowDialog(System.Windows.Application.Current.MainWindow) != true)
             {
                 return;
             }

@@ -7,7 +7,7 @@ using evvoVel.Core;
 using evvoVel.Models;
 using evvoVel.Services;
 using evvoVel.Views;
-using DialogWindows = System.Windows.Forms;
+using Forms = System.Windows.Forms;
 
 public partial class MainViewModel : ViewModelBase, IDisposable
 {
@@ -149,7 +149,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         // The API service is handed ApiAddress, so _apiAddress must already be assigned above.
         // AppendLog is passed as the logging callback.
         _calnerelApi = calnerelApi ?? new CalneRelApiService(
-            new Action<string, string>(AppendLog),
+            AppendLog,
             ApiAddress);
         // This subscribes to a static event, so the handler keeps this instance alive until it is
         // removed, presumably in Dispose.

@@ -88,8 +88,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
                 forceNew = true;
             }
 
-            var ensureOperationAccess = await PrepareImportVirtualSetAsync(item);
-            VirtualSet readyItem = ensureOperationAccess;
+            VirtualSet readyItem = await PrepareImportVirtualSetAsync(item);
             // Captured before the import call, so the logged preparation time excludes the
             // transfer to the software.
             var prepareMilliseconds = importTimer.ElapsedMilliseconds;
@@ -138,9 +137,8 @@ public partial class MainViewModel : ViewModelBase, IDisposable
 
             // Reselects the matching entry from the current list by folder path, falling back to
             // the passed item if none matches.
-            VirtualSet activeItem = _allVirtualSets.FirstOrDefault(scene =>
+            SelectedVirtualSet = _allVirtualSets.FirstOrDefault(scene =>
                 string.Equals(scene.FolderPath, item.FolderPath, StringComparison.OrdinalIgnoreCase)) ?? item;
-            SelectedVirtualSet = activeItem;
             IsImporting = false;
             CommandManager.InvalidateRequerySuggested();
         }

@@ -36,9 +36,9 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     {
         scene.IsFavorite = _favoriteNames.Contains(scene.Name);
         scene.IsHot = _hotSceneNames.Contains(scene.Name);
-        if (_sceneTags.TryGetValue(scene.Name, out var config))
+        if (_sceneTags.TryGetValue(scene.Name, out var tags))
         {
-            scene.SetTags(config);
+            scene.SetTags(tags);
         }
 
         ApplySceneConfig(scene);
@@ -317,7 +317,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         return value switch
         {
             "30s" => 30,
-            "1m" => LicenseNoticeAutoCloseSeconds,
+            "1m" => 60,
             "5m" => 300,
             _ => 0
         };
@@ -514,16 +514,15 @@ public partial class MainViewModel : ViewModelBase, IDisposable
 
     private static string StripSensitiveDetails(string message)
     {
-        var cleaned = message;
         // If any internal marker appears, the whole message is replaced rather than trimmed, so no
         // part of it reaches the simple log view.
         if (new[] { "AutomationId", "ControlType", "txtFilename", "RSCache", "AppData", "Session", "GUID", "Found ", "Virtual Set path", "Input Select" }
-            .Any(marker => cleaned.Contains(marker, StringComparison.OrdinalIgnoreCase)))
+            .Any(marker => message.Contains(marker, StringComparison.OrdinalIgnoreCase)))
         {
             return "内部诊断信息已省略";
         }
 
-        return cleaned;
+        return message;
     }
 
 

@@ -353,8 +353,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
 
     private void OnOpenLibraryDirectory(object? _)
     {
-        var directoryPath = PrimaryLibraryPath;
-        OnOpenDirectory(directoryPath, "场景库目录");
+        OnOpenDirectory(PrimaryLibraryPath, "场景库目录");
     }
 
     private void OnOpenDirectory(string path, string directoryDescription)

@@ -573,8 +573,7 @@ namespace evvoVel.ViewModels
         {
             // Raising this number forces the default order onto every user whose stored version is
             // lower, once. After that, the user's own order is kept.
-            const int currentSidebarCategoryOrderVersion = 6;
-            if (_settings.SidebarCategoryOrderVersion >= currentSidebarCategoryOrderVersion)
+            if (_settings.SidebarCategoryOrderVersion >= DefaultSidebarCategoryOrderVersion)
             {
                 return false;
             }
@@ -619,7 +618,7 @@ namespace evvoVel.ViewModels
 
             // The version is stored even when no reordering was needed, so this method returns
             // true at most once per version.
-            _settings.SidebarCategoryOrderVersion = currentSidebarCategoryOrderVersion;
+            _settings.SidebarCategoryOrderVersion = DefaultSidebarCategoryOrderVersion;
             return true;
         }
 
