@@ -88,8 +88,8 @@ namespace evvoVel.Controls
         /// </summary>
         protected override Size MeasureOverride(Size availableSize)
         {
-            var items = System.Windows.Controls.ItemsControl.GetItemsOwner(this);
-            int count = items?.Items.Count ?? 0;
+            var itemsOwner = System.Windows.Controls.ItemsControl.GetItemsOwner(this);
+            int count = itemsOwner?.Items.Count ?? 0;
 
             // An infinite width from a ScrollViewer is replaced by its viewport, the actual size,
             // or one item width.

@@ -78,8 +78,7 @@ public static class SceneResolutionHelper
             return "-";
         }
 
-        var safeDimensions = dimensions;
-        return FormatResolution(safeDimensions.Width, safeDimensions.Height);
+        return FormatResolution(dimensions.Width, dimensions.Height);
     }
 
     public static string GetResolutionFromImageBytes(byte[] imageBytes)

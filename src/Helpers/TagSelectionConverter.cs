@@ -25,7 +25,6 @@ public class TagSelectionConverter : IMultiValueConverter
 
         var normalizedTag = NormalizeTag(tag);
         return selectedTags
-            .Cast<object>()
             .OfType<string>()
             .Any(item => string.Equals(NormalizeTag(item), normalizedTag, StringComparison.OrdinalIgnoreCase));
     }
