@@ -71,7 +71,7 @@ public sealed class AccountService : IAccountService {
     public Task<AccountOperationResult> RequestRegistrationEmailCodeAsync(string serverUrl, string email, CancellationToken cancellationToken = default) {
         if (ShouldUseLocalAccountStore(serverUrl))
             return Task.FromResult(new AccountOperationResult { Success = true, Message = "本地测试模式无需邮箱验证码。" });
-        return SendPasswordResetOperationAsync(serverUrl, "api/accounts/registration-code/request", new { email }, cancellationToken);
+        return SendAccountOperationAsync(serverUrl, "api/accounts/registration-code/request", new { email }, cancellationToken);
     }
 
     public Task<InvitationCodeValidationResult> ValidateInvitationCodeAsync(string serverUrl, string invitationCode, CancellationToken cancellationToken = default) {
@@ -87,10 +87,10 @@ public sealed class AccountService : IAccountService {
     }
 
     public Task<AccountOperationResult> RequestPasswordResetCodeAsync(string serverUrl, string email, CancellationToken cancellationToken = default) =>
-        SendPasswordResetOperationAsync(serverUrl, "api/accounts/password-reset/request", new { email }, cancellationToken);
+        SendAccountOperationAsync(serverUrl, "api/accounts/password-reset/request", new { email }, cancellationToken);
 
     public Task<AccountOperationResult> ResetPasswordAsync(string serverUrl, string email, string code, string newPassword, CancellationToken cancellationToken = default) =>
-        SendPasswordResetOperationAsync(serverUrl, "api/accounts/password-reset/confirm", new { email, code, newPassword }, cancellationToken);
+        SendAccountOperationAsync(serverUrl, "api/accounts/password-reset/confirm", new { email, code, newPassword }, cancellationToken);
 
     public async Task<AccountOperationResult> RefreshProfileAsync(string serverUrl, AccountSession session, CancellationToken cancellationToken = default) {
         if (IsLocalSession(session)) return RefreshLocalProfile(session);
@@ -316,7 +316,7 @@ public sealed class AccountService : IAccountService {
         }
     }
 
-    private static async Task<AccountOperationResult> SendPasswordResetOperationAsync(string serverUrl, string endpoint, object body, CancellationToken cancellationToken) {
+    private static async Task<AccountOperationResult> SendAccountOperationAsync(string serverUrl, string endpoint, object body, CancellationToken cancellationToken) {
         try {
             using var client = CreateClient(serverUrl);
             using var response = await client.PostAsJsonAsync(endpoint, body, JsonOptions, cancellationToken);

@@ -81,19 +81,19 @@ public sealed class RsvsKeyProvider
                 var protectedKey = File.ReadAllBytes(existingPath);
                 // Unprotect only succeeds for the Windows account that protected the key and with
                 // the same entropy value.
-                var legacyKey = ProtectedData.Unprotect(protectedKey, Entropy, DataProtectionScope.CurrentUser);
+                var storedKey = ProtectedData.Unprotect(protectedKey, Entropy, DataProtectionScope.CurrentUser);
 
                 if (!File.Exists(KeyPath))
                 {
-                    var legacyDirectory = Path.GetDirectoryName(KeyPath);
-                    if (!string.IsNullOrWhiteSpace(legacyDirectory))
-                        Directory.CreateDirectory(legacyDirectory);
+                    var keyDirectory = Path.GetDirectoryName(KeyPath);
+                    if (!string.IsNullOrWhiteSpace(keyDirectory))
+                        Directory.CreateDirectory(keyDirectory);
 
                     // The still-protected bytes are copied unchanged, so after the first read the
                     // key is found at the current path.
                     File.WriteAllBytes(KeyPath, protectedKey);
                 }
-                return legacyKey;
+                return storedKey;
             }
 
             // With no stored key a new random key is generated, which cannot read packages sealed

@@ -88,9 +88,9 @@ public sealed class RsvsPackageService : IRsvsPackageService
                     ? CompressionLevel.NoCompression
                     : CompressionLevel.Fastest;
                 var entry = archive.CreateEntry(entryName, compression);
-                await using var input = entry.Open();
+                await using var entryStream = entry.Open();
                 await using var source = new FileStream(sourceFile, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
-                await source.CopyToAsync(input, 1024 * 1024, cancellationToken).ConfigureAwait(false);
+                await source.CopyToAsync(entryStream, 1024 * 1024, cancellationToken).ConfigureAwait(false);
             }
         }
 
@@ -737,7 +737,7 @@ public sealed class RsvsPackageService : IRsvsPackageService
         // This counts how often each bare file name occurs across all paths. A bare name is only
         // replaced when it occurs exactly once, so a name shared by two folders is never pointed
         // at the wrong file.
-        var ambiguousFileNames = pathMap.Keys
+        var fileNameCounts = pathMap.Keys
             .Select(Path.GetFileName)
             .Where(name => !string.IsNullOrWhiteSpace(name))
             .GroupBy(name => name!, StringComparer.OrdinalIgnoreCase)
@@ -754,7 +754,7 @@ public sealed class RsvsPackageService : IRsvsPackageService
             // to the same secure name.
             replacements.TryAdd(sourcePath.Replace('/', '\\'), secureRelativePath);
             var fileName = Path.GetFileName(sourcePath);
-            if (!string.IsNullOrWhiteSpace(fileName) && ambiguousFileNames.TryGetValue(fileName, out var count) && count == 1)
+            if (!string.IsNullOrWhiteSpace(fileName) && fileNameCounts.TryGetValue(fileName, out var count) && count == 1)
             {
                 replacements.TryAdd(fileName, secureRelativePath);
             }

@@ -175,12 +175,12 @@ public static class ScenePdfExportService
 
         public ScenePdfFontResolver()
         {
-            var fontsDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            var windowsDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             var candidates = new[]
             {
-                Path.Combine(fontsDirectory, "Fonts", "simhei.ttf"),
-                Path.Combine(fontsDirectory, "Fonts", "Deng.ttf"),
-                Path.Combine(fontsDirectory, "Fonts", "NotoSansSC-VF.ttf")
+                Path.Combine(windowsDirectory, "Fonts", "simhei.ttf"),
+                Path.Combine(windowsDirectory, "Fonts", "Deng.ttf"),
+                Path.Combine(windowsDirectory, "Fonts", "NotoSansSC-VF.ttf")
             };
             // Throws when none of the candidate fonts exist, so export fails on machines without
             // them.

@@ -195,7 +195,7 @@ public class VirtualSetScannerService : IVirtualSetScannerService
 
         try
         {
-            var category = Directory.EnumerateDirectories(path)
+            var categoryNames = Directory.EnumerateDirectories(path)
                 .Where(directory => FindVirtualSetXmlPath(directory) == null)
                 .Select(directory => Path.GetFileName(directory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)))
                 .Where(name => !string.IsNullOrWhiteSpace(name))
@@ -209,7 +209,7 @@ public class VirtualSetScannerService : IVirtualSetScannerService
                     using var reader = _oblevikService.Open(containerPath);
                     if (!string.IsNullOrWhiteSpace(reader.Manifest.CategoryName))
                     {
-                        category.Add(reader.Manifest.CategoryName);
+                        categoryNames.Add(reader.Manifest.CategoryName);
                     }
                 }
                 catch
@@ -219,7 +219,7 @@ public class VirtualSetScannerService : IVirtualSetScannerService
             }
             // A second Distinct is needed because container category names are appended after the
             // first dedupe.
-            return category.Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(name => name, StringComparer.OrdinalIgnoreCase).ToList();
+            return categoryNames.Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(name => name, StringComparer.OrdinalIgnoreCase).ToList();
         }
         catch (UnauthorizedAccessException)
         {
