@@ -355,10 +355,7 @@ public sealed class RsvsPackageService : IRsvsPackageService
                 }
 
                 await using var input = entry.Open();
-                if (File.Exists(targetPath))
-                {
-                    File.SetAttributes(targetPath, FileAttributes.Normal);
-                }
+                MakeOverwritable(targetPath);
                 await using var output = File.Create(targetPath);
                 await input.CopyToAsync(output, cancellationToken).ConfigureAwait(false);
                 // Extracted files are marked hidden and read-only. An earlier copy has its
@@ -427,10 +424,7 @@ public sealed class RsvsPackageService : IRsvsPackageService
 
                 var targetPath = GetSafeExtractionPath(destinationPath, pathMap[NormalizeEntryPath(entry.FullName)]);
                 await using var input = entry.Open();
-                if (File.Exists(targetPath))
-                {
-                    File.SetAttributes(targetPath, FileAttributes.Normal);
-                }
+                MakeOverwritable(targetPath);
                 await using var output = File.Create(targetPath);
                 await input.CopyToAsync(output, cancellationToken).ConfigureAwait(false);
                 File.SetAttributes(targetPath, File.GetAttributes(targetPath) | FileAttributes.Hidden | FileAttributes.ReadOnly);
@@ -441,10 +435,7 @@ public sealed class RsvsPackageService : IRsvsPackageService
             var configText = await ReadEntryTextAsync(configEntry, cancellationToken).ConfigureAwait(false);
             var rewrittenConfigText = RewriteConfigReferences(configText, pathMap);
             var configPath = Path.Combine(destinationPath, "config.xml");
-            if (File.Exists(configPath))
-            {
-                File.SetAttributes(configPath, FileAttributes.Normal);
-            }
+            MakeOverwritable(configPath);
             await File.WriteAllTextAsync(configPath, rewrittenConfigText, Encoding.UTF8, cancellationToken)
                 .ConfigureAwait(false);
             File.SetAttributes(configPath, File.GetAttributes(configPath) | FileAttributes.Hidden | FileAttributes.ReadOnly);
@@ -604,6 +595,18 @@ public sealed class RsvsPackageService : IRsvsPackageService
         using var aesGcm = new AesGcm(key, 16);
         aesGcm.Decrypt(part.Nonce, part.CipherText, part.Tag, plainText);
         return plainText;
+    }
+
+    /// <summary>
+    /// A file left by an earlier extraction is hidden and read-only; its attributes are reset so it
+    /// can be overwritten.
+    /// </summary>
+    private static void MakeOverwritable(string path)
+    {
+        if (File.Exists(path))
+        {
+            File.SetAttributes(path, FileAttributes.Normal);
+        }
     }
 
     private static string GetSafeExtractionPath(string destinationPath, string entryPath)
