@@ -698,8 +698,6 @@ namespace evvoVel.Services
             {
                 _restoreGate.Release();
             }
-
-            await Task.CompletedTask;
         }
 
         public async Task SuspendPersistentSessionsAsync(CancellationToken cancellationToken = default)
