@@ -56,14 +56,11 @@ public sealed class SceneThumbnailCacheService
             bitmap.EndInit();
             bitmap.Freeze();
 
-            var encoder = new JpegBitmapEncoder { QualityLevel = 85 };
-            encoder.Frames.Add(BitmapFrame.Create(bitmap));
-            Directory.CreateDirectory(_cacheDirectory);
             // Written beside the target and moved in, so a half-written copy is never returned.
             var temporaryPath = cachedPath + ".tmp";
-            using (var output = File.Create(temporaryPath))
+            if (!MaterialThumbnailCacheService.Save(bitmap, temporaryPath))
             {
-                encoder.Save(output);
+                return null;
             }
             File.Move(temporaryPath, cachedPath, true);
             return cachedPath;
