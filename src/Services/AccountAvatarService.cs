@@ -43,7 +43,7 @@ namespace evvoVel.Services
             "account-avatars.json");
 
         private readonly Dictionary<string, AvatarProfileRecord> _profiles;
-        private static bool _profileFileUnreadable;
+        private bool _profileFileUnreadable;
 
         public AccountAvatarService()
         {
@@ -341,7 +341,7 @@ namespace evvoVel.Services
             return Convert.ToHexString(hash)[..16].ToLowerInvariant();
         }
 
-        private static Dictionary<string, AvatarProfileRecord> LoadProfiles()
+        private Dictionary<string, AvatarProfileRecord> LoadProfiles()
         {
             _profileFileUnreadable = false;
             try
