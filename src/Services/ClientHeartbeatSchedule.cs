@@ -10,7 +10,7 @@ public sealed class ClientHeartbeatSchedule
     public static TimeSpan Interval { get; } = TimeSpan.FromMinutes(1);
 
     private readonly object _sync = new();
-    private string? _runningToken;
+    private bool _running;
 
     /// <summary>
     /// Takes the slot for a heartbeat sent with <paramref name="token"/>. Refused for a blank token
@@ -25,12 +25,12 @@ public sealed class ClientHeartbeatSchedule
 
         lock (_sync)
         {
-            if (_runningToken is not null)
+            if (_running)
             {
                 return false;
             }
 
-            _runningToken = token;
+            _running = true;
             return true;
         }
     }
@@ -40,7 +40,7 @@ public sealed class ClientHeartbeatSchedule
     {
         lock (_sync)
         {
-            _runningToken = null;
+            _running = false;
         }
     }
 }
