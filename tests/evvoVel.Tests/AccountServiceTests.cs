@@ -7,14 +7,6 @@ namespace evvoVel.Tests;
 
 public class AccountServiceTests
 {
-    // The session and the local accounts live under LocalApplicationData, which on Linux follows
-    // $XDG_DATA_HOME; a fresh folder keeps the tests off the user's own data.
-    static AccountServiceTests()
-    {
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("XDG_DATA_HOME")))
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("evvoVel-tests-").FullName);
-    }
-
     private const string LocalServer = "http://127.0.0.1:9/";
     private readonly AccountService _service = new();
 
