@@ -24,9 +24,7 @@ public sealed class ProtectedDriveTests : IDisposable
 
     public ProtectedDriveTests()
     {
-        var key = Path.Combine(_root, "k.rsvkey");
-        File.WriteAllBytes(key, [.. "RSVK0001"u8, .. BitConverter.GetBytes(32), .. RandomNumberGenerator.GetBytes(32)]);
-        _packages = new RsvsPackageService(RsvsKeyProvider.FromPortableKey(key));
+        _packages = SceneLibraryTests.Packages(SceneLibraryTests.WriteKeyFile(Path.Combine(_root, "k.rsvkey")));
         var executable = Path.Combine(_root, "calneRel");
         File.Copy("/usr/bin/sleep", executable);
         File.SetUnixFileMode(executable, UnixFileMode.UserRead | UnixFileMode.UserExecute);

@@ -191,14 +191,18 @@ public sealed class SceneLibraryTests : IDisposable
         return folder;
     }
 
-    private string KeyFile(string name)
+    private string KeyFile(string name) => WriteKeyFile(Path.Combine(_root, name));
+
+    /// <summary>
+    /// A portable key file with a fresh random key.
+    /// </summary>
+    internal static string WriteKeyFile(string path)
     {
-        var path = Path.Combine(_root, name);
         File.WriteAllBytes(path, [.. "RSVK0001"u8, .. BitConverter.GetBytes(32), .. RandomNumberGenerator.GetBytes(32)]);
         return path;
     }
 
-    private static RsvsPackageService Packages(string keyPath) => new(RsvsKeyProvider.FromPortableKey(keyPath));
+    internal static RsvsPackageService Packages(string keyPath) => new(RsvsKeyProvider.FromPortableKey(keyPath));
 
     internal static void WriteContainer(string path, object manifest, params string[] entries)
     {
