@@ -196,20 +196,10 @@ public sealed class CalneRelApiService : IVMixApiService, IDisposable
             .ToList() ?? [];
     }
 
-    public Task<CalneRelInputInfo?> FindExistingVirtualSetAsync(VirtualSet virtualSet, CancellationToken cancellationToken = default)
-    {
-        return FindInputByTitleAsync(virtualSet.Name, cancellationToken);
-    }
-
-    public Task<CalneRelInputInfo?> GetInputByTitleAsync(string title)
-    {
-        return FindInputByTitleAsync(title, CancellationToken.None);
-    }
-
-    private async Task<CalneRelInputInfo?> FindInputByTitleAsync(string title, CancellationToken cancellationToken)
+    public async Task<CalneRelInputInfo?> FindExistingVirtualSetAsync(VirtualSet virtualSet, CancellationToken cancellationToken = default)
     {
         var inputs = await GetInputsAsync(cancellationToken).ConfigureAwait(false);
-        return inputs.FirstOrDefault(input => string.Equals(input.Title, title, StringComparison.OrdinalIgnoreCase));
+        return inputs.FirstOrDefault(input => string.Equals(input.Title, virtualSet.Name, StringComparison.OrdinalIgnoreCase));
     }
 
     public async Task<bool> RenameInputAsync(string inputRef, string name, CancellationToken cancellationToken = default)

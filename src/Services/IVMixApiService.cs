@@ -40,11 +40,6 @@ namespace evvoVel.Services
         /// </summary>
         Task<CalneRelInputInfo?> FindExistingVirtualSetAsync(VirtualSet virtualSet, CancellationToken cancellationToken = default);
 
-        /// <summary>
-        /// Finds a loaded input by its title, ignoring case; null when none has it.
-        /// </summary>
-        Task<CalneRelInputInfo?> GetInputByTitleAsync(string title);
-
         Task<bool> RenameInputAsync(string inputRef, string name, CancellationToken cancellationToken = default);
 
         /// <summary>

@@ -58,7 +58,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             // cancelled only when the application lifetime token is.
             _ = _calnerelApi.ActivateImportWindowAsync(_applicationLifetimeCts.Token);
 
-            var importInfo = await _calnerelApi.GetInputByTitleAsync(item.Name);
+            var importInfo = await _calnerelApi.FindExistingVirtualSetAsync(item);
             if (importInfo is not null)
             {
                 // An input with the same title is already loaded, so the user chooses to cancel,

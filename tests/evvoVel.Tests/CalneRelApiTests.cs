@@ -84,8 +84,8 @@ public class CalneRelApiTests
         using var server = new LoopbackServer(host.Handle);
         using var api = Service(server);
 
-        Assert.Equal("k1", (await api.GetInputByTitleAsync("studio a"))?.Key);
-        Assert.Null(await api.GetInputByTitleAsync("Studio B"));
+        Assert.Equal("k1", (await api.FindExistingVirtualSetAsync(new VirtualSet { Name = "studio a" }))?.Key);
+        Assert.Null(await api.FindExistingVirtualSetAsync(new VirtualSet { Name = "Studio B" }));
 
         var result = await api.ImportVirtualSetToPreviewAsync(new VirtualSet { Name = "Studio A" });
 
