@@ -606,13 +606,13 @@ public class VirtualSetScannerService : IVirtualSetScannerService
             var xmlPath = FindVirtualSetXmlPath(folderPath);
             var previewImagePath = Path.Combine(folderPath, ThumbnailFileName);
 
-            if (xmlPath != null && !File.Exists(previewImagePath) && File.Exists(Path.Combine(folderPath, SecureThumbnailFileName)))
-            {
-                ReportProtectedExport(folderPath);
-            }
-
             if (xmlPath == null || !File.Exists(previewImagePath))
             {
+                if (xmlPath != null && File.Exists(Path.Combine(folderPath, SecureThumbnailFileName)))
+                {
+                    ReportProtectedExport(folderPath);
+                }
+
                 continue;
             }
 
