@@ -91,7 +91,7 @@ public sealed class OblevikReader : IDisposable
             {
                 stream.Seek(offset, SeekOrigin.Begin);
             }
-            else
+            else if (_openPosition < offset)
             {
                 // Compressed entries cannot seek, so the bytes before offset are read and dropped.
                 var skip = new byte[81920];
