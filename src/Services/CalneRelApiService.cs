@@ -15,8 +15,6 @@ namespace evvoVel.Services;
 /// </summary>
 public sealed class CalneRelApiService : IVMixApiService, IDisposable
 {
-    private static readonly string[] ProcessNames = ["calneRel64", "calneRel"];
-
     /// <summary>
     /// The host loads an added input in the background, so the state is read again, for up to
     /// about 5 seconds, until the new input is listed.
@@ -58,7 +56,7 @@ public sealed class CalneRelApiService : IVMixApiService, IDisposable
 
     public bool IsProcessRunning()
     {
-        var processes = ProcessNames.SelectMany(Process.GetProcessesByName).ToList();
+        var processes = CalnerelProcessAccessPolicy.TrustedProcessNames.SelectMany(Process.GetProcessesByName).ToList();
         processes.ForEach(process => process.Dispose());
         return processes.Count > 0;
     }
@@ -424,7 +422,7 @@ public sealed class CalneRelApiService : IVMixApiService, IDisposable
 
     private static nint FindHostWindow()
     {
-        var processes = ProcessNames.SelectMany(Process.GetProcessesByName).ToList();
+        var processes = CalnerelProcessAccessPolicy.TrustedProcessNames.SelectMany(Process.GetProcessesByName).ToList();
         try
         {
             return processes.Select(process => process.MainWindowHandle).FirstOrDefault(window => window != 0);

@@ -10,7 +10,7 @@ namespace evvoVel.Services;
 /// </summary>
 public static class CalnerelProcessAccessPolicy
 {
-    private static readonly string[] TrustedProcessNames = { "calneRel64", "calneRel" };
+    internal static readonly string[] TrustedProcessNames = { "calneRel64", "calneRel" };
 
     /// <summary>
     /// The kept Process object holds the process handle, so its id cannot be handed to another
