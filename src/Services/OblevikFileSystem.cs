@@ -17,7 +17,7 @@ public sealed class OblevikFileSystem : IDokanOperations, IDisposable
     /// Any of these bits in a requested access makes CreateFile refuse the open, so no handle is
     /// ever granted with write intent.
     /// </summary>
-    private const FileAccess WriteAccess =
+    internal const FileAccess WriteAccess =
         FileAccess.WriteData | FileAccess.AppendData | FileAccess.Delete |
         FileAccess.WriteExtendedAttributes | FileAccess.WriteAttributes | FileAccess.GenericWrite;
 
@@ -179,12 +179,19 @@ public sealed class OblevikFileSystem : IDokanOperations, IDisposable
         IDokanFileInfo info)
     {
         var result = FindFiles(fileName, out files, info);
-        // The pattern is matched case-insensitively with Dokan's own wildcard rules; an empty
-        // pattern returns the full listing.
-        if (result == DokanResult.Success && !string.IsNullOrEmpty(searchPattern))
-            files = files.Where(x => DokanHelper.DokanIsNameInExpression(searchPattern, x.FileName, true)).ToList();
+        if (result == DokanResult.Success)
+            files = FilterByPattern(files, searchPattern);
         return result;
     }
+
+    /// <summary>
+    /// The pattern is matched case-insensitively with Dokan's own wildcard rules; an empty
+    /// pattern returns the full listing.
+    /// </summary>
+    internal static IList<FileInformation> FilterByPattern(IList<FileInformation> files, string searchPattern) =>
+        string.IsNullOrEmpty(searchPattern)
+            ? files
+            : files.Where(x => DokanHelper.DokanIsNameInExpression(searchPattern, x.FileName, true)).ToList();
 
     public NtStatus GetDiskFreeSpace(out long freeBytesAvailable, out long totalNumberOfBytes,
         out long totalNumberOfFreeBytes, IDokanFileInfo info)
@@ -262,9 +269,9 @@ public sealed class OblevikFileSystem : IDokanOperations, IDisposable
     /// Forward slashes become backslashes and leading or trailing separators are dropped, so
     /// "\a\b\" and "a/b" both map to "a\b".
     /// </summary>
-    private static string Normalize(string path) => path.Replace('/', '\\').Trim('\\');
+    internal static string Normalize(string path) => path.Replace('/', '\\').Trim('\\');
 
-    private static FileInformation DirectoryInformation(string name) => new()
+    internal static FileInformation DirectoryInformation(string name) => new()
     {
         FileName = name, Attributes = FileAttributes.ReadOnly | FileAttributes.Hidden | FileAttributes.System | FileAttributes.Directory,
         CreationTime = DateTime.UtcNow, LastAccessTime = DateTime.UtcNow, LastWriteTime = DateTime.UtcNow

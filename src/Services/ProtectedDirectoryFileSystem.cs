@@ -122,8 +122,8 @@ public sealed class ProtectedDirectoryFileSystem : IDokanOperations
     public NtStatus FindFilesWithPattern(string fileName, string searchPattern, out IList<FileInformation> files, IDokanFileInfo info)
     {
         var status = FindFiles(fileName, out files, info);
-        if (status == DokanResult.Success && !string.IsNullOrEmpty(searchPattern))
-            files = files.Where(entry => DokanHelper.DokanIsNameInExpression(searchPattern, entry.FileName, true)).ToList();
+        if (status == DokanResult.Success)
+            files = OblevikFileSystem.FilterByPattern(files, searchPattern);
         return status;
     }
 

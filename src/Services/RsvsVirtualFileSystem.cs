@@ -2,6 +2,7 @@ using System.Security.AccessControl;
 using System.Security.Cryptography;
 using DokanNet;
 using FileAccess = DokanNet.FileAccess;
+using static evvoVel.Services.OblevikFileSystem;
 
 namespace evvoVel.Services;
 
@@ -15,10 +16,6 @@ namespace evvoVel.Services;
 /// </summary>
 public sealed class RsvsVirtualFileSystem : IDokanOperations, IDisposable
 {
-    private const FileAccess WriteAccess =
-        FileAccess.WriteData | FileAccess.AppendData | FileAccess.Delete |
-        FileAccess.WriteExtendedAttributes | FileAccess.WriteAttributes | FileAccess.GenericWrite;
-
     private const string ConfigFileName = "config.xml";
 
     private readonly IRsvsPackageService _packageService;
@@ -224,8 +221,8 @@ public sealed class RsvsVirtualFileSystem : IDokanOperations, IDisposable
         IDokanFileInfo info)
     {
         var result = FindFiles(fileName, out files, info);
-        if (result == DokanResult.Success && !string.IsNullOrEmpty(searchPattern))
-            files = files.Where(x => DokanHelper.DokanIsNameInExpression(searchPattern, x.FileName, true)).ToList();
+        if (result == DokanResult.Success)
+            files = FilterByPattern(files, searchPattern);
         return result;
     }
 
@@ -308,11 +305,6 @@ public sealed class RsvsVirtualFileSystem : IDokanOperations, IDisposable
 
     private static bool IsConfig(string name) => string.Equals(name, ConfigFileName, StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>
-    /// "\RSCache\AB\" and "RSCache/AB" both become "RSCache\AB".
-    /// </summary>
-    private static string Normalize(string path) => path.Replace('/', '\\').Trim('\\');
-
     private PackageEntry? FindEntry(string workspace)
     {
         lock (_sync)
@@ -372,12 +364,6 @@ public sealed class RsvsVirtualFileSystem : IDokanOperations, IDisposable
             entry.Workspace.StartsWith(parent + @"\", StringComparison.OrdinalIgnoreCase));
         return new Node(NodeKind.Missing, null, name, parentExists);
     }
-
-    private static FileInformation DirectoryInformation(string name) => new()
-    {
-        FileName = name, Attributes = FileAttributes.ReadOnly | FileAttributes.Hidden | FileAttributes.System | FileAttributes.Directory,
-        CreationTime = DateTime.UtcNow, LastAccessTime = DateTime.UtcNow, LastWriteTime = DateTime.UtcNow
-    };
 
     private static FileInformation FileInformation(string name, long length, DateTime lastWriteTimeUtc) => new()
     {
