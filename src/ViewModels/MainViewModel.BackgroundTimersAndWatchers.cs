@@ -107,10 +107,15 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     /// </summary>
     private Task StartEncryptedDrivePreparation()
     {
-        var candidates = GetStartupEncryptedScenes();
         lock (_encryptedDrivePreparationSync)
         {
-            return _encryptedDrivePreparationTask ??= Task.Run(async () =>
+            if (_encryptedDrivePreparationTask is { } started)
+            {
+                return started;
+            }
+
+            var candidates = GetStartupEncryptedScenes();
+            return _encryptedDrivePreparationTask = Task.Run(async () =>
             {
                 try
                 {
