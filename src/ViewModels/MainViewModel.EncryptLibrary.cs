@@ -17,8 +17,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     public ICommand EncryptLibraryCommand { get; }
 
     private static IEnumerable<string> GetPlainSceneFolders(string categoryFolder) =>
-        Directory.EnumerateDirectories(categoryFolder).Where(folder =>
-            File.Exists(Path.Combine(folder, "config.xml")) && File.Exists(Path.Combine(folder, "thumbnail.jpg")));
+        Directory.EnumerateDirectories(categoryFolder).Where(IsPlainSceneDirectory);
 
     private async Task OnEncryptLibraryAsync()
     {
