@@ -552,6 +552,7 @@ namespace evvoVel.ViewModels
         private static readonly string SceneTagsFilePath = Path.Combine(DataDirectory, "scene-tags.json");
         private static readonly string SceneMetaFilePath = Path.Combine(DataDirectory, "scene-meta.json");
         private static readonly string SceneCacheFilePath = Path.Combine(DataDirectory, "scene-cache.json");
+        private static readonly string ScenePreviewCacheDirectory = Path.Combine(DataDirectory, "scene-previews");
         private static readonly SceneThumbnailCacheService SceneThumbnailCache = new(DataDirectory);
         private static readonly string MaterialCacheFilePath = Path.Combine(DataDirectory, "material-index.json");
         private static readonly string HotScenesFilePath = Path.Combine(DataDirectory, "hot-scenes.json");

@@ -13,17 +13,16 @@ namespace evvoVel.ViewModels;
 public partial class MainViewModel : ViewModelBase, IDisposable
 {
     private const int MaxLogEntriesInMemory = 2000;
-    private static readonly string ScenePreviewCacheDirectory = Path.Combine(DataDirectory, "scene-previews");
     private static readonly JsonSerializerOptions IndentedJson = new() { WriteIndented = true };
 
     /// <summary>The field initialisers hold the Chinese default texts; the language switch re-reads the properties.</summary>
     private static string LocalizeTextValue(string text) => text;
 
     private static long NativeTimestamp(string? path) =>
-        !string.IsNullOrWhiteSpace(path) && File.Exists(path) ? File.GetLastWriteTimeUtc(path).Ticks : 0;
+        !string.IsNullOrWhiteSpace(path) && new FileInfo(path) is { Exists: true } file ? file.LastWriteTimeUtc.Ticks : 0;
 
     private static long NativeSize(string? path) =>
-        !string.IsNullOrWhiteSpace(path) && File.Exists(path) ? new FileInfo(path).Length : 0;
+        !string.IsNullOrWhiteSpace(path) && new FileInfo(path) is { Exists: true } file ? file.Length : 0;
 
     private void LoadRecent()
     {
