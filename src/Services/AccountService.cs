@@ -122,7 +122,7 @@ public sealed class AccountService : IAccountService {
             using var response = await client.PutAsJsonAsync("api/accounts/me", new { userName, email, phone }, JsonOptions, cancellationToken);
             // The body is read even on error statuses, so a server-supplied message takes priority
             // over the generic 401 or failure text.
-            var payload = await response.Content.ReadFromJsonAsync<AccountProfileUpdatePayload>(JsonOptions, cancellationToken);
+            var payload = await ReadPayloadAsync<AccountProfileUpdatePayload>(response, cancellationToken);
             if (payload?.Success != true || payload.Account is null) return new AccountOperationResult {
                 Success = false,
                 Message = payload?.Message ?? (response.StatusCode == HttpStatusCode.Unauthorized ? "登录已过期，请重新登录。" : "个人资料保存失败。")
@@ -144,7 +144,7 @@ public sealed class AccountService : IAccountService {
                 new { currentPassword, newPassword },
                 JsonOptions,
                 cancellationToken);
-            var payload = await response.Content.ReadFromJsonAsync<AccountOperationPayload>(JsonOptions, cancellationToken);
+            var payload = await ReadPayloadAsync<AccountOperationPayload>(response, cancellationToken);
             // A session is returned only on confirmed success. A missing or unparseable body
             // counts as failure.
             return new AccountOperationResult {
@@ -243,6 +243,18 @@ public sealed class AccountService : IAccountService {
         }
     }
 
+    /// <summary>
+    /// An empty or non-JSON body reads as null, so callers fall back to their status-code text
+    /// instead of reporting that the server cannot be reached.
+    /// </summary>
+    private static async Task<T?> ReadPayloadAsync<T>(HttpResponseMessage response, CancellationToken cancellationToken) where T : class {
+        try {
+            return await response.Content.ReadFromJsonAsync<T>(JsonOptions, cancellationToken);
+        } catch (JsonException) {
+            return null;
+        }
+    }
+
     public async Task<SupportTicket?> ReplySupportTicketAsync(string serverUrl, AccountSession session, string ticketId, string message, CancellationToken cancellationToken = default) {
         if (IsLocalSession(session)) return null;
         try {
@@ -296,7 +308,7 @@ public sealed class AccountService : IAccountService {
         try {
             using var client = CreateClient(serverUrl);
             using var response = await client.PostAsJsonAsync(endpoint, body, JsonOptions, cancellationToken);
-            var payload = await response.Content.ReadFromJsonAsync<AccountAuthPayload>(JsonOptions, cancellationToken);
+            var payload = await ReadPayloadAsync<AccountAuthPayload>(response, cancellationToken);
             // Success needs the flag, an account and a non-blank token together. Anything less
             // returns failure and leaves the stored session untouched.
             if (payload?.Success != true || payload.Account is null || string.IsNullOrWhiteSpace(payload.Token)) return new AccountOperationResult {
@@ -320,7 +332,7 @@ public sealed class AccountService : IAccountService {
         try {
             using var client = CreateClient(serverUrl);
             using var response = await client.PostAsJsonAsync(endpoint, body, JsonOptions, cancellationToken);
-            var payload = await response.Content.ReadFromJsonAsync<AccountOperationPayload>(JsonOptions, cancellationToken);
+            var payload = await ReadPayloadAsync<AccountOperationPayload>(response, cancellationToken);
             return new AccountOperationResult {
                 Success = payload?.Success ?? false,
                 Message = payload?.Message ?? (response.IsSuccessStatusCode ? "账号服务器返回为空。" : "密码重置服务暂时不可用，请稍后重试。")
@@ -353,6 +365,7 @@ public sealed class AccountService : IAccountService {
             return Task.FromResult(new AccountOperationResult { Success = false, Message = invitation.Message });
 
         var accounts = LoadLocalAccounts();
+        if (accounts is null) return Task.FromResult(LocalAccountsUnreadable());
         // Emails are unique regardless of case. User names are not checked here.
         if (accounts.Any(record => string.Equals(record.Account.Email, normalizedEmail, StringComparison.OrdinalIgnoreCase)))
             return Task.FromResult(new AccountOperationResult { Success = false, Message = "该邮箱已注册，请直接登录。" });
@@ -394,7 +407,7 @@ public sealed class AccountService : IAccountService {
             using var client = CreateClient(serverUrl);
             var endpoint = "api/accounts/invitations/" + Uri.EscapeDataString(code) + "/validate";
             var response = await client.GetAsync(endpoint, cancellationToken);
-            var result = await response.Content.ReadFromJsonAsync<InvitationCodeValidationResult>(JsonOptions, cancellationToken);
+            var result = await ReadPayloadAsync<InvitationCodeValidationResult>(response, cancellationToken);
             // A result is accepted only with both a 2xx status and a parsable body. A parsed body
             // on an error status contributes only its message.
             if (response.IsSuccessStatusCode && result is not null) return result;
@@ -434,6 +447,7 @@ public sealed class AccountService : IAccountService {
         cancellationToken.ThrowIfCancellationRequested();
         var normalizedIdentifier = identifier.Trim();
         var accounts = LoadLocalAccounts();
+        if (accounts is null) return Task.FromResult(LocalAccountsUnreadable());
         // The identifier may be an email or a user name, matched without regard to case. The first
         // matching record is used.
         var record = accounts.FirstOrDefault(candidate =>
@@ -459,6 +473,7 @@ public sealed class AccountService : IAccountService {
 
     private static AccountOperationResult UpdateLocalProfile(AccountSession session, string userName, string email, string phone) {
         var accounts = LoadLocalAccounts();
+        if (accounts is null) return LocalAccountsUnreadable();
         // Records are found by AccountId ignoring case, which matches the upper-case IDs produced
         // at registration.
         var record = accounts.FirstOrDefault(candidate => string.Equals(candidate.Account.AccountId, session.Account.AccountId, StringComparison.OrdinalIgnoreCase));
@@ -478,6 +493,7 @@ public sealed class AccountService : IAccountService {
 
     private static AccountOperationResult ChangeLocalPassword(AccountSession session, string currentPassword, string newPassword) {
         var accounts = LoadLocalAccounts();
+        if (accounts is null) return LocalAccountsUnreadable();
         var record = accounts.FirstOrDefault(candidate => string.Equals(candidate.Account.AccountId, session.Account.AccountId, StringComparison.OrdinalIgnoreCase));
         if (record is null || !VerifyPassword(currentPassword, record))
             return new AccountOperationResult { Success = false, Message = "当前密码不正确。" };
@@ -503,16 +519,22 @@ public sealed class AccountService : IAccountService {
     }
 
     private static LocalAccountRecord? FindLocalAccount(string accountId) => LoadLocalAccounts()
-        .FirstOrDefault(candidate => string.Equals(candidate.Account.AccountId, accountId, StringComparison.OrdinalIgnoreCase));
+        ?.FirstOrDefault(candidate => string.Equals(candidate.Account.AccountId, accountId, StringComparison.OrdinalIgnoreCase));
 
-    private static List<LocalAccountRecord> LoadLocalAccounts() {
+    private static AccountOperationResult LocalAccountsUnreadable() =>
+        new AccountOperationResult { Success = false, Message = "无法读取本地账号文件，请稍后重试。" };
+
+    private static List<LocalAccountRecord>? LoadLocalAccounts() {
         try {
             if (!File.Exists(LocalAccountsPath)) return [];
             return JsonSerializer.Deserialize<List<LocalAccountRecord>>(File.ReadAllText(LocalAccountsPath), JsonOptions) ?? [];
-        } catch {
-            // An unreadable or malformed account file counts as an empty list. The next successful
-            // save replaces it, and the accounts it held are dropped.
+        } catch (JsonException) {
+            // A malformed account file counts as an empty list. The next successful save replaces
+            // it, and the accounts it held are dropped.
             return [];
+        } catch {
+            // A locked or unreadable file gives null, so no caller saves over the accounts it holds.
+            return null;
         }
     }
 

@@ -31,6 +31,22 @@ public class AccountServiceTests
     }
 
     [Fact]
+    public async Task An_account_file_that_cannot_be_read_is_not_overwritten()
+    {
+        var email = Guid.NewGuid().ToString("N") + "@example.test";
+        Assert.True((await _service.RegisterAsync(LocalServer, "Tester", email, "", "password1", "", "")).Success);
+        var accountsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "evvoVel", "local-accounts.json");
+
+        using (File.Open(accountsPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            var refused = await _service.RegisterAsync(LocalServer, "Other", Guid.NewGuid().ToString("N") + "@example.test", "", "password1", "", "");
+            Assert.False(refused.Success);
+        }
+
+        Assert.True((await _service.LoginAsync(LocalServer, email, "password1")).Success);
+    }
+
+    [Fact]
     public async Task Invitation_codes_are_checked_before_registering()
     {
         var valid = await _service.ValidateInvitationCodeAsync(LocalServer, " calnerel886 ");
@@ -76,6 +92,22 @@ public class AccountServiceTests
         Assert.Contains("filename=log.txt", requests[1].Body);
         Assert.Contains("trace line", requests[1].Body);
         Assert.Equal("More detail", JsonDocument.Parse(requests[2].Body).RootElement.GetProperty("message").GetString());
+    }
+
+    [Fact]
+    public async Task Error_statuses_without_a_json_body_show_the_expired_login_and_failure_texts()
+    {
+        using var server = new LoopbackServer(request => request.PathAndQuery switch
+        {
+            "/api/accounts/me" => (401, ""),
+            "/api/accounts/password" => (500, "<html>Server Error</html>"),
+            _ => (503, "")
+        });
+        var session = new AccountSession { Token = "server-token", ExpiresAtUtc = DateTime.UtcNow.AddDays(1) };
+
+        Assert.Equal("登录已过期，请重新登录。", (await _service.UpdateProfileAsync(server.BaseUrl, session, "Tester", "t@example.test", "")).Message);
+        Assert.Equal("密码修改失败。", (await _service.ChangePasswordAsync(server.BaseUrl, session, "password1", "password2")).Message);
+        Assert.Equal("密码重置服务暂时不可用，请稍后重试。", (await _service.RequestPasswordResetCodeAsync(server.BaseUrl, "t@example.test")).Message);
     }
 
     [Fact]
