@@ -1060,8 +1060,8 @@ namespace evvoVel.ViewModels
 
         /// <summary>
         /// Registration needs the terms accepted, a user name of at least 2 characters after
-        /// trimming, an email, a 6-digit code, a password of at least 8, and an invitation code
-        /// that is empty or validated.
+        /// trimming, an email, a 6-digit code, a password of at least 8 equal to its confirmation,
+        /// and an invitation code that is empty or validated.
         /// </summary>
         public bool CanRegister =>
             !IsBusy &&
@@ -1070,6 +1070,7 @@ namespace evvoVel.ViewModels
             !string.IsNullOrWhiteSpace(RegisterEmail) &&
             RegisterEmailVerificationCode.Length == 6 &&
             RegisterPassword.Length >= 8 &&
+            RegisterPassword == RegisterPasswordConfirm &&
             (string.IsNullOrWhiteSpace(RegisterInvitationCode) || InvitationValidationState == "valid");
 
         /// <summary>
