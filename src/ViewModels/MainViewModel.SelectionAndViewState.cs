@@ -148,16 +148,16 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     }
 
     /// <summary>
-    /// Sums every file under the folder. Unreadable files are skipped rather than failing the
-    /// total. If the folder is missing or the sum is 0, the XML file's length is used instead.
-    /// Returns 0 when neither gives a size.
+    /// Sums every file under the folder. Unreadable files and folders are skipped rather than
+    /// failing the total. If the folder is missing or the sum is 0, the XML file's length is used
+    /// instead. Returns 0 when neither gives a size.
     /// </summary>
     private long CalculateVirtualSetFileSize(VirtualSet scene, CancellationToken cancellationToken)
     {
         if (!string.IsNullOrWhiteSpace(scene.FolderPath) && Directory.Exists(scene.FolderPath))
         {
             long bytes = 0;
-            foreach (var file in Directory.EnumerateFiles(scene.FolderPath, "*", SearchOption.AllDirectories))
+            foreach (var file in Directory.EnumerateFiles(scene.FolderPath, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 try
